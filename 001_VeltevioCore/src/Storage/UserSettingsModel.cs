@@ -11,4 +11,11 @@ public sealed record UserSettingsModel(
     string DefaultQuality,
     string RosterViewMode,
     SessionPermissions DefaultInteractivePermissions,
-    string? UiLanguage = null);
+    string? UiLanguage = null)
+{
+    public static UserSettingsModel CreateDefaults() => new(
+        WorkspaceStateFile.OfficialCloudRelayUrl,
+        "balanced",
+        "grid",
+        SessionPermissions.DefaultInteractive);
+}
