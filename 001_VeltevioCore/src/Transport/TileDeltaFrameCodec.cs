@@ -336,4 +336,80 @@ public static class TileDeltaFrameCodec
     /// about 0.500008.
     /// </summary>
     public static double DecodeNormalizedUInt16(ushort raw) => raw / 65535d;
+
+    /// <summary>
+    /// Packs a TDF2 frame: the exact inverse of <see cref="TryUnpackTdf2"/>, with the same 34-byte
+    /// header, quality byte 0 fast, 1 balanced, 2 best, 3 ultra (other names become 1) and byte 31
+    /// set to 0, then each tile's 12-byte header and JPEG bytes.
+    /// </summary>
+    public static byte[] PackTdf2(
+        bool isKeyframe,
+        bool cursorVisible,
+        int monitorIndex,
+        long sequence,
+        int width,
+        int height,
+        long capturedAtUnixMs,
+        double cursorX,
+        double cursorY,
+        string qualityProfile,
+        EncodedDirtyTile[] tiles)
+    {
+        // The reader's limits are enforced here too, so every packed frame unpacks.
+        if (width <= 0 || width > 16384) throw new ArgumentOutOfRangeException(nameof(width));
+        if (height <= 0 || height > 16384) throw new ArgumentOutOfRangeException(nameof(height));
+        if (tiles.Length > 256) throw new ArgumentOutOfRangeException(nameof(tiles));
+
+        int length = HeaderBytes;
+        foreach (var tile in tiles)
+        {
+            if (tile.Width == 0 || tile.Height == 0 || tile.X + tile.Width > width || tile.Y + tile.Height > height || tile.JpegBytes is not { Length: > 0 })
+                throw new ArgumentOutOfRangeException(nameof(tiles));
+            length += 12 + tile.JpegBytes.Length;
+        }
+
+        var packet = new byte[length];
+        packet[0] = (byte)'T';
+        packet[1] = (byte)'D';
+        packet[2] = (byte)'F';
+        packet[3] = 2;
+        packet[4] = (byte)((isKeyframe ? 1 : 0) | (cursorVisible ? 2 : 0));
+        packet[5] = (byte)Math.Clamp(monitorIndex, 0, 255);
+        BinaryPrimitives.WriteInt64BigEndian(packet.AsSpan(6, 8), sequence);
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(14, 2), (ushort)width);
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(16, 2), (ushort)height);
+        BinaryPrimitives.WriteInt64BigEndian(packet.AsSpan(18, 8), capturedAtUnixMs);
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(26, 2), EncodeNormalizedUInt16(cursorX));
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(28, 2), EncodeNormalizedUInt16(cursorY));
+        packet[30] = qualityProfile switch
+        {
+            "fast" => 0,
+            "best" => 2,
+            "ultra" => 3,
+            _ => 1
+        };
+        packet[31] = 0;
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(32, 2), (ushort)tiles.Length);
+
+        int offset = HeaderBytes;
+        foreach (var tile in tiles)
+        {
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(offset, 2), tile.X);
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(offset + 2, 2), tile.Y);
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(offset + 4, 2), tile.Width);
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(offset + 6, 2), tile.Height);
+            BinaryPrimitives.WriteInt32BigEndian(packet.AsSpan(offset + 8, 4), tile.JpegBytes.Length);
+            tile.JpegBytes.CopyTo(packet.AsSpan(offset + 12));
+            offset += 12 + tile.JpegBytes.Length;
+        }
+
+        return packet;
+    }
+
+    /// <summary>
+    /// Returns the dirty tiles as they are while there are at most 24 of them; more are folded into
+    /// at most one rectangle per screen quadrant, which keeps a frame far below the 256-tile limit.
+    /// </summary>
+    public static List<DirtyTileRegion> MergeDirtyTiles(List<DirtyTileRegion> tiles, int width, int height)
+        => tiles.Count <= MaxMergedTiles ? tiles : CoalesceByQuadrants(tiles, width, height);
 }

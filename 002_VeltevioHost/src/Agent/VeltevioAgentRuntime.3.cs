@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Veltevio.Core.Audio;
 using Veltevio.Core.Files;
-using Veltevio.Core.Media;
 using Veltevio.Core.Protocol;
 using Veltevio.Core.Security;
 using Veltevio.Core.Tunnel;
@@ -26,7 +25,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         {
             // A viewer cannot capture audio itself, so it asks the host through the control
             // channel to change its state.
-            await SendEncryptedChannelAsync(session, "control", new SessionControlMessage("set_audio_enabled", AudioEnabled: enabled));
+            await SendEncryptedChannelAsync(session, "control", new SessionControlMessage("set_audio_enabled", Enabled: enabled));
         }
         else
         {
@@ -45,11 +44,10 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
         try
         {
-            var (success, message) = await Veltevio.Core.Network.WakeOnLanUtility.SendWakeOnLanPacketAsync(macAddress);
+            var packetsSent = await Veltevio.Core.Network.WakeOnLanService.SendLocalBroadcastAsync(macAddress, broadcastIp, default);
+            var message = $"Magic Packet inviato a {macAddress}.";
             NotificationRaised?.Invoke("Wake-on-LAN", message);
-            // The packet count is fixed at 3 whatever the utility does; the broadcastIp and
-            // targetDeviceId arguments are not passed on.
-            return (3, success, message);
+            return (packetsSent, true, message);
         }
         catch (Exception ex)
         {
@@ -334,7 +332,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
         try
         {
-            await SendEncryptedChannelAsync(session, "file", new FileChannelMessage(type: "list_req", TransferId: reqId, CurrentPath: path));
+            await SendEncryptedChannelAsync(session, "file", new FileChannelMessage("list_req", reqId, TransferId: reqId, CurrentPath: path));
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             // If no reply arrives within 10 seconds an OperationCanceledException is thrown; the
@@ -367,7 +365,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         try
         {
             // The folder name travels in ParentPath and the parent directory in CurrentPath.
-            await SendEncryptedChannelAsync(session, "file", new FileChannelMessage(type: "mkdir_req", TransferId: reqId, CurrentPath: parentPath, ParentPath: folderName));
+            await SendEncryptedChannelAsync(session, "file", new FileChannelMessage("mkdir_req", reqId, TransferId: reqId, CurrentPath: parentPath, ParentPath: folderName));
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             var response = await tcs.Task.WaitAsync(cts.Token);
@@ -562,21 +560,19 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         try
         {
             await SendEncryptedChannelAsync(session, "file", new FileChannelMessage(
-                type: "download_req",
+                "download_req",
+                transferId,
                 TransferId: transferId,
                 CurrentPath: remoteSourcePath,
                 ParentPath: localDirectory,
                 Entries: null,
                 FileName: null,
-                MimeType: null,
-                Sha256: transferId,
+                ExpectedSha256: transferId,
                 Error: null,
-                Size: 0,
+                TotalBytes: 0,
                 ChunkIndex: 0,
-                DataBase64: null,
-                SavedPath: null,
-                Success: true,
-                BatchToken: null), session.SessionCts.Token);
+                ChunkBase64: null,
+                Success: true), session.SessionCts.Token);
 
             if (waiter is not null)
             {
@@ -651,7 +647,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
             localPort,
             targetHost,
             targetPort,
-            sendAsync: msg => SendEncryptedChannelAsync(
+            sendTunnelMsgAsync: msg => SendEncryptedChannelAsync(
                 session,
                 "tunnel",
                 msg,

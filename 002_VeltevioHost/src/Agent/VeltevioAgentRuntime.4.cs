@@ -17,7 +17,6 @@ using Veltevio.Core.Security;
 using Veltevio.Core.Storage;
 using Veltevio.Core.Transport;
 using Veltevio.Host.Native;
-using Veltevio.Host.Native.Clipboard;
 
 namespace Veltevio.Host.Agent;
 
@@ -28,7 +27,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     /// when its header does not parse, when the sender has no live session, or when decryption
     /// throws.
     /// </summary>
-    private async Task ProcessIncomingBinaryMessageInternalAsync(ReadOnlyMemory<byte> rawPacket)
+    private async Task HandleBinaryRelayMessageAsync(ReadOnlyMemory<byte> rawPacket, CancellationToken ct)
     {
         if (!TileDeltaFrameCodec.TryUnpackBinaryRelayHeader(rawPacket.Span, out var channel, out var senderIdHex, out _, out _))
         {
@@ -62,7 +61,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         switch (channel)
         {
             case 1 when session.View.Role == "viewer":
-                await ProcessIncomingTdf2PacketAsync(session, plainBytes, false);
+                await HandleInteractiveViewerFrameAsync(session, plainBytes, false);
                 break;
             case 2 when session.View.Role == "host" && TileDeltaFrameCodec.TryUnpackBinaryFrameAck(plainBytes, out var seqvt, out var capvt, out _):
                 RegisterHostFrameAck(session, seqvt, capvt, false);
@@ -86,11 +85,17 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
     /// <summary>
     /// Handles control datagrams on the direct path. Here mouse moves use channel 1 and acks use
-    /// channel 3, unlike the relay numbering in ProcessIncomingBinaryMessageInternalAsync; channel
-    /// 5 means keyframe in both.
+    /// channel 3, unlike the relay numbering in HandleBinaryRelayMessageAsync; channel
+    /// 5 means keyframe in both; channel 4 carries the host cursor to the viewer.
     /// </summary>
     private void HandleDirectControlDatagram(LiveSessionInternal session, byte channel, byte[] payload)
     {
+        if (channel == 4 && TileDeltaFrameCodec.TryUnpackCursorPacket(payload, out var cursorMonitor, out var cursorVisible, out var cursorX, out var cursorY))
+        {
+            EmitViewerCursorUpdate(session, cursorMonitor, cursorVisible, cursorX, cursorY);
+            return;
+        }
+
         if (channel == 1 && session.View.Permissions.AllowInput && PeerDirectUdpTransport.TryDecodeMouseMove(payload, out var monitorIndex, out var x, out var y))
         {
             InputInjector.ApplyInput(true, true, ScreenCapture.GetMonitors(false), new RemoteInputMessage("mousemove", x, y, monitorIndex, 0, 0, 0, null, null, 0));
@@ -142,7 +147,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         // is not awaited, so this handler returns at once.
         if (rawBytes.Length >= 34 && rawBytes[0] == (byte)'T' && rawBytes[1] == (byte)'D' && rawBytes[2] == (byte)'F' && rawBytes[3] == 2)
         {
-            _ = ProcessIncomingTdf2PacketAsync(session, rawBytes, true);
+            _ = HandleInteractiveViewerFrameAsync(session, rawBytes, true);
             return;
         }
 
@@ -220,8 +225,8 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 session.View.SessionId,
                 transferId,
                 "download_serve",
-                msg.Path ?? string.Empty,
-                msg.FolderName ?? string.Empty,
+                msg.CurrentPath ?? string.Empty,
+                msg.ParentPath ?? string.Empty,
                 m => SendEncryptedChannelAsync(session, "file", m, session.SessionCts.Token),
                 session.SessionCts.Token,
                 false);
@@ -293,7 +298,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                     var incoming = env.ReadData<SessionIncomingPayload>();
                     if (incoming != null)
                     {
-                        await OnSessionIncomingAsync(incoming, ct);
+                        await RouteIncomingPayloadAsync(incoming, ct);
                     }
                 }
                 break;

@@ -42,8 +42,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
             {
                 // Copies the record so that clearing AllowInput for a file-only session leaves the
                 // stored unattended permissions unchanged.
-                permissions = UnattendedAuth.Permissions with { };
-                permissions.AllowInput = false;
+                permissions = UnattendedAuth.Permissions with { AllowInput = false };
             }
             else
             {
@@ -155,7 +154,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         session.View.FrameHeight = packet.FullHeight;
 
         // Only single-tile keyframes are saved as thumbnails, at most once every 12 seconds; the
-        // file write runs off this path and any error is ignored.
+        // update runs off this path and any error is ignored.
         if (packet.IsKeyframe && packet.Tiles.Length == 1)
         {
             if ((now - session.LastThumbnailSavedUtc).TotalSeconds >= 12 && packet.Tiles.Length > 0)
@@ -166,10 +165,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 {
                     try
                     {
-                        var managedThumbDir = Path.Combine(CoreEnvironment.UserRootPath, "Thumbnails");
-                        Directory.CreateDirectory(managedThumbDir);
-                        var thumbPath = Path.Combine(managedThumbDir, $"{Workspace.NormalizeIdentityKey(session.View.TargetDeviceId)}.jpg");
-                        File.WriteAllBytes(thumbPath, keyJpeg);
+                        UpdateSessionThumbnailFromKeyframe(session, keyJpeg);
                     }
                     catch { }
                 });

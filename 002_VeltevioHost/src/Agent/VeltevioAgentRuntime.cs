@@ -685,7 +685,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                         var env = VeltevioJson.Deserialize<RelayEnvelope>(jsonText);
                         if (env is not null)
                         {
-                            await HandleRelayEnvelopeAsync(env, ct);
+                            await OnIncomingMessageAsync(env, ct);
                         }
                     }
                 }

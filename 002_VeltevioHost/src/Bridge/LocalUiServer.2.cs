@@ -7,7 +7,6 @@ using Microsoft.Extensions.FileProviders;
 using Veltevio.Core.Files;
 using Veltevio.Core.Network;
 using Veltevio.Core.Protocol;
-using Veltevio.Host.IPC;
 using Veltevio.Host.Vpn;
 using Veltevio.Host.Update;
 using Veltevio.Host.Service;
@@ -563,7 +562,7 @@ public sealed partial class LocalUiServer : IAsyncDisposable
                 // Id, MAC and broadcast address are all optional here. The agent resolves the MAC
                 // it actually used and returns it. The reply reports how many local datagrams went
                 // out and whether the request was also forwarded through the relay.
-                var (localSent, relayForward, mac) = await _agent.TriggerWakeOnLanAsync(dto.Id, dto.MacAddress, dto.BroadcastIp);
+                var (localSent, relayForward, mac) = await _agent.SendWakeOnLanAsync(dto.MacAddress, dto.BroadcastIp, dto.Id);
                 return Results.Json(new
                 {
                     ok = true,
@@ -920,10 +919,9 @@ public sealed partial class LocalUiServer : IAsyncDisposable
 
             try
             {
-                // openReceivedFiles is always true on this route, so the downloaded file or folder
-                // is opened once it arrives. IsDirectory selects the folder download, which is
-                // transferred as a ZIP.
-                var localPath = await _agent.DownloadPathFromRemoteAsync(dto.SessionId, dto.SourcePath ?? string.Empty, dto.DestinationDirectory ?? string.Empty, dto.IsDirectory, openReceivedFiles: true);
+                // The route waits until the file has arrived; IsDirectory selects the folder
+                // download, which fetches the folder tree file by file.
+                var localPath = await _agent.DownloadPathFromRemoteAsync(dto.SessionId, dto.SourcePath ?? string.Empty, dto.DestinationDirectory ?? string.Empty, dto.IsDirectory, waitForCompletion: true);
                 return Results.Json(new { ok = true, localPath }, VeltevioJson.Options);
             }
             catch (Exception ex)

@@ -288,10 +288,14 @@ public sealed partial class LocalUiServer : IAsyncDisposable
         string? UiLanguage = null);
     private sealed record UpdateIdentityDto(string? Alias, string? DisplayName);
     private sealed record UpdateUnattendedDto(bool Enabled, string Password, SessionPermissions Permissions);
+    /// <summary>
+    /// Payload for starting a session; a non-null ReplaceRequestId marks it as replacing an
+    /// existing request rather than opening alongside it.
+    /// </summary>
     private sealed partial record ConnectSessionDto(
         string Target,
         string Mode,
-        string UnattendedPassword,
+        string? UnattendedPassword,
         bool RememberPassword = false,
         bool SkipSavedPassword = false,
         string? ReplaceRequestId = null);

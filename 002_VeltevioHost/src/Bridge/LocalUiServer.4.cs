@@ -3,34 +3,13 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Veltevio.Core.Build;
-using Veltevio.Core.Identity;
 using Veltevio.Core.Protocol;
-using Veltevio.Core.Runtime;
 using Veltevio.Core.Security;
-using Veltevio.Core.Startup;
-using Veltevio.Core.Transfer;
-using Veltevio.Host.CoreHost;
-using Veltevio.Host.PlatformWin;
-using Veltevio.Host.Rendezvous;
-using RendezvousRole = Veltevio.Host.Rendezvous.RendezvousRole;
 
 namespace Veltevio.Host.Bridge;
 
 public sealed partial class LocalUiServer : IAsyncDisposable
 {
-    /// <summary>
-    /// Payload for starting a session; a non-null ReplaceRequestId marks it as replacing an
-    /// existing request rather than opening alongside it.
-    /// </summary>
-    private sealed record ConnectSessionDto(
-        string Target,
-        string Mode,
-        string? UnattendedPassword,
-        bool RememberPassword,
-        bool SkipSavedPassword,
-        string? ReplaceRequestId);
-
     private sealed record SaveRemoteCredentialDto(string Target, string Alias, string Password);
     private sealed record ForgetRemoteCredentialDto(string Target);
     private sealed record RequestIdDto(string RequestId);
@@ -52,5 +31,4 @@ public sealed partial class LocalUiServer : IAsyncDisposable
     /// MonitorIndex is passed as sent; no range is checked in these records.
     /// </summary>
     private sealed record SelectMonitorDto(string SessionId, int MonitorIndex);
-    private sealed record SelectQualityDto(string SessionId, string QualityProfile);
 }

@@ -1,8 +1,19 @@
+using Veltevio.Core.Protocol;
+
 namespace Veltevio.Host.Bridge;
 
 public sealed partial class LocalUiServer : IAsyncDisposable
 {
-    private sealed partial record StartTunnelDto;
+    private sealed partial record StartTunnelDto(string SessionId, int LocalPort, string? TargetHost, int TargetPort);
+
+    private sealed record SessionToggleDto(string SessionId, bool Enabled);
+    private sealed record UiSessionAnnotationPacket(string SessionId, AnnotationChannelMessage Annotation);
+    private sealed record ConnectVpnReqDto(string? InterfaceAddress, string? PeerPublicKey, string? Endpoint, string[]? AllowedIPs, string? RawConfig);
+    private sealed record ActivateVnicDto(string SessionId, string RemoteSubnet);
+    private sealed record MkdirDto(string? ParentPath, string? FolderName);
+    private sealed record RemoteMkdirDto(string SessionId, string? ParentPath, string? FolderName);
+    private sealed record FileTransferReqDto(string SessionId, string? SourcePath, string? DestinationDirectory, bool IsDirectory);
+    private sealed record DropUploadTriggerDto(string SessionId, List<string>? Paths, string? TargetRemotePath);
 
     /// <summary>
     /// Request body that identifies the tunnel to stop by its TunnelId.

@@ -20,7 +20,7 @@ public sealed partial class LocalUiServer
     /// Reads whole WebSocket messages one at a time until the socket leaves Open or ct is
     /// cancelled; a Close frame ends the loop without replying to it.
     /// </summary>
-    private async Task ReceiveLoopAsync(UiClient client, CancellationToken ct)
+    private async Task ReceiveUiClientLoopAsync(UiClient client, CancellationToken ct)
     {
         var buffer = new byte[32768];
         using var messageBuffer = new MemoryStream();
