@@ -35,7 +35,37 @@ public sealed class AgentHarness : IAsyncDisposable
         return harness;
     }
 
+    public string Id => Agent.Identity.Id;
+
     public async Task<JsonElement> GetStateAsync() => await Http.GetFromJsonAsync<JsonElement>("api/state");
+
+    /// <summary>
+    /// Polls the state until the condition holds (15 s at most) and returns that state.
+    /// </summary>
+    public async Task<JsonElement> WaitForStateAsync(Func<JsonElement, bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (true)
+        {
+            var state = await GetStateAsync();
+            if (condition(state))
+            {
+                return state;
+            }
+
+            Assert.True(DateTime.UtcNow < deadline, "Stato atteso non raggiunto: " + state);
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>
+    /// Points the agent at the relay through the settings route and waits until it is registered.
+    /// </summary>
+    public async Task ConnectToRelayAsync(RelayHarness relay)
+    {
+        await PostAsync("api/settings", new { relayUrl = relay.WsUrl });
+        await WaitForStateAsync(s => s.GetProperty("relay").GetProperty("connected").GetBoolean());
+    }
 
     public async Task<JsonElement> PostAsync(string path, object body)
     {
@@ -50,4 +80,30 @@ public sealed class AgentHarness : IAsyncDisposable
         await Agent.DisposeAsync();
         try { Directory.Delete(ProfileDirectory, true); } catch { }
     }
+}
+
+/// <summary>
+/// The relay stand-in, in this process, on a free loopback port.
+/// </summary>
+public sealed class RelayHarness : IAsyncDisposable
+{
+    private readonly Microsoft.AspNetCore.Builder.WebApplication _app;
+
+    private RelayHarness(Microsoft.AspNetCore.Builder.WebApplication app, string baseUrl)
+    {
+        _app = app;
+        BaseUrl = baseUrl;
+    }
+
+    public string BaseUrl { get; }
+    public string WsUrl => BaseUrl.Replace("http://", "ws://") + "/ws";
+
+    public static async Task<RelayHarness> StartAsync(params string[] args)
+    {
+        var app = Veltevio.Relay.Program.Create(["--urls", "http://127.0.0.1:0", .. args]);
+        await app.StartAsync();
+        return new RelayHarness(app, app.Urls.First().TrimEnd('/'));
+    }
+
+    public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }

@@ -11,4 +11,4 @@ public sealed record TeamVaultSettings(
     string VaultId = "",
     long LastRevision = 0,
     DateTimeOffset? LastSyncedUtc = null,
-    string LastSyncError = null);
+    string? LastSyncError = null);

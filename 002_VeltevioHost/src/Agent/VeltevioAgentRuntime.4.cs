@@ -10,6 +10,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Veltevio.Core.Audio;
 using Veltevio.Core.Discovery;
 using Veltevio.Core.Files;
 using Veltevio.Core.Protocol;
@@ -86,13 +87,19 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     /// <summary>
     /// Handles control datagrams on the direct path. Here mouse moves use channel 1 and acks use
     /// channel 3, unlike the relay numbering in HandleBinaryRelayMessageAsync; channel
-    /// 5 means keyframe in both; channel 4 carries the host cursor to the viewer.
+    /// 5 means keyframe in both; channels 4 and 2 carry the host cursor and sound to the viewer.
     /// </summary>
     private void HandleDirectControlDatagram(LiveSessionInternal session, byte channel, byte[] payload)
     {
         if (channel == 4 && TileDeltaFrameCodec.TryUnpackCursorPacket(payload, out var cursorMonitor, out var cursorVisible, out var cursorX, out var cursorY))
         {
             EmitViewerCursorUpdate(session, cursorMonitor, cursorVisible, cursorX, cursorY);
+            return;
+        }
+
+        if (channel == 2 && session.View.AudioEnabled && AudioPacketCodec.TryUnpackP2pAudioDatagram(payload, out _, out var encodedAudio))
+        {
+            ViewerAudioReceived?.Invoke(new ViewerAudioEvent(session.View.SessionId, Convert.ToBase64String(encodedAudio)));
             return;
         }
 

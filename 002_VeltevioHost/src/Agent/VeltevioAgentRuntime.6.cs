@@ -78,11 +78,34 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     /// </summary>
     private sealed class SessionVirtualPlcRemoteBackend(VeltevioAgentRuntime runtime, LiveSessionInternal session) : IVirtualPlcRemoteBackend
     {
-        public Task<bool> PingRemoteHostAsync(string targetIp, CancellationToken ct) =>
-            throw new NotImplementedException();
+        /// <summary>
+        /// The host pings for the viewer: a ping_req goes over "vnet" and its ping_res completes
+        /// the waiter; no answer within 3 s counts as unreachable.
+        /// </summary>
+        public async Task<bool> PingRemoteHostAsync(string targetIp, CancellationToken ct)
+        {
+            var messageId = Guid.NewGuid().ToString("N");
+            var waiter = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            runtime._remoteIcmpWaiters[messageId] = waiter;
+            try
+            {
+                await runtime.SendEncryptedChannelAsync(session, "vnet", new VnetChannelMessage(VnetChannelMessageTypeNames.PingRequest, messageId, targetIp), ct);
+                return await waiter.Task.WaitAsync(TimeSpan.FromSeconds(3), ct);
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+            finally
+            {
+                runtime._remoteIcmpWaiters.TryRemove(messageId, out _);
+            }
+        }
 
-        public Task<IVirtualTunnelPipe> ConnectRemoteTcpAsync(string targetIp, int targetPort, Func<byte[], Task> onRemoteDataAsync, Action onRemoteClosed, CancellationToken ct) =>
-            throw new NotImplementedException();
+        public async Task<IVirtualTunnelPipe> ConnectRemoteTcpAsync(string targetIp, int targetPort, Func<byte[], Task> onRemoteDataAsync, Action onRemoteClosed, CancellationToken ct) =>
+            await runtime.TcpTunnels.OpenVirtualViewerPipeAsync(session.View.SessionId, targetIp, targetPort,
+                m => runtime.SendEncryptedChannelAsync(session, "tunnel", m, session.SessionCts.Token), onRemoteDataAsync, onRemoteClosed, ct)
+            ?? throw new IOException($"Connessione a {targetIp}:{targetPort} rifiutata dall'host remoto.");
     }
 
     private void NotifyStateChanged()
@@ -255,6 +278,15 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                         session.View.RemoteDetectedSubnets = vnet.Subnets ?? [];
                         NotifyStateChanged();
                     }
+                    else if (vnet?.Type == VnetChannelMessageTypeNames.PingRequest && isHost)
+                    {
+                        _ = AnswerVnetPingAsync(session, vnet);
+                    }
+                    else if (vnet?.Type == VnetChannelMessageTypeNames.PingResponse && vnet.MessageId is not null
+                        && _remoteIcmpWaiters.TryRemove(vnet.MessageId, out var icmpWaiter))
+                    {
+                        icmpWaiter.TrySetResult(vnet.Success);
+                    }
                     break;
                 case "p2p":
                     var offer = OpenChannel<P2pCandidateOfferMessage>(session, payload);
@@ -269,6 +301,31 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         {
             // A payload that does not decrypt or parse is dropped; the session goes on.
         }
+    }
+
+    /// <summary>
+    /// Pings the address the viewer's virtual adapter asked for, while the session allows tunnels.
+    /// </summary>
+    private async Task AnswerVnetPingAsync(LiveSessionInternal session, VnetChannelMessage request)
+    {
+        var success = false;
+        var roundTripMs = 0;
+        if (session.View.Permissions.AllowTcpTunnel && System.Net.IPAddress.TryParse(request.Payload, out var target))
+        {
+            try
+            {
+                using var ping = new System.Net.NetworkInformation.Ping();
+                var reply = await ping.SendPingAsync(target, 2000);
+                success = reply.Status == System.Net.NetworkInformation.IPStatus.Success;
+                roundTripMs = (int)reply.RoundtripTime;
+            }
+            catch
+            {
+            }
+        }
+
+        await SendEncryptedChannelAsync(session, "vnet", new VnetChannelMessage(VnetChannelMessageTypeNames.PingResponse, request.MessageId,
+            request.Payload, Success: success, RoundTripMs: roundTripMs), session.SessionCts.Token);
     }
 
     /// <summary>
@@ -431,6 +488,11 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         try { session.SessionCts.Cancel(); } catch { }
         TcpTunnels.StopAllForSession(sessionId);
         FileTransfers.AbortTransfersForSession(sessionId);
+        if (VirtualNic.GetStatus().BoundSessionId == sessionId)
+        {
+            _ = VirtualNic.DeactivateAsync();
+        }
+
         try { session.P2pTransport?.Dispose(); } catch { }
         session.Recorder?.Dispose();
         session.RecordingCompositor?.Dispose();
@@ -505,9 +567,41 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         NotifyStateChanged();
     }
 
-    public string? ToggleRecording(string sessionId) => throw new NotImplementedException();
+    /// <summary>
+    /// Starts recording a viewed session, or stops and closes the running recording; returns the
+    /// recording id, or null once stopped.
+    /// </summary>
+    public string? ToggleRecording(string sessionId)
+    {
+        var session = ViewerSession(sessionId);
+        string? recordingId;
+        if (session.Recorder is { } recorder)
+        {
+            session.Recorder = null;
+            recorder.Dispose();
+            session.RecordingCompositor?.Dispose();
+            session.RecordingCompositor = null;
+            recordingId = null;
+        }
+        else
+        {
+            session.Recorder = new SessionRecorder(Workspace.RecordingsDirectory, session.View.PeerId, session.View.PeerDisplayName);
+            recordingId = session.Recorder.RecordingId;
+            _ = RequestViewerKeyframeThrottledAsync(session, session.P2pTransport?.IsDirectActive == true);
+        }
 
-    public bool DeleteRecording(string recordingId) => throw new NotImplementedException();
+        session.View.IsRecording = recordingId is not null;
+        session.View.ActiveRecordingId = recordingId;
+        NotifyStateChanged();
+        return recordingId;
+    }
+
+    public bool DeleteRecording(string recordingId)
+    {
+        var deleted = SessionRecorder.DeleteRecording(Workspace.RecordingsDirectory, recordingId);
+        NotifyStateChanged();
+        return deleted;
+    }
 
     private LiveSessionInternal ViewerSession(string sessionId) =>
         _sessions.TryGetValue(sessionId, out var session) && session.View.Role == "viewer"
@@ -570,13 +664,6 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         await SendEncryptedChannelAsync(session, "control", new SessionControlMessage("privacy_state",
             QualityProfile: enabled && !active ? "Schermo privacy non consentito su questo host." : null, Enabled: active));
     }
-
-    public Task<TeamVaultSettings> ConfigureTeamVaultAsync(string vaultName, string passphrase, bool sharePasswords, CancellationToken ct) =>
-        throw new NotImplementedException();
-
-    public Task<TeamVaultSettings> SyncTeamVaultNowAsync(CancellationToken ct) => throw new NotImplementedException();
-
-    public void DisconnectTeamVault() => throw new NotImplementedException();
 
     /// <summary>
     /// Queues one background sync when the Team Vault is on; calls made while one is queued are

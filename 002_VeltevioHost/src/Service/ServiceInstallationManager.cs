@@ -12,9 +12,9 @@ using Veltevio.Host.Platform;
 namespace Veltevio.Host.Service;
 
 /// <summary>
-/// The 24/7 service is this program started with --service-worker --profile-dir DIR; the worker
-/// publishes its <see cref="ServiceBridgeState"/> (PublishBridgeState at start, ClearBridgeState on
-/// exit) so desktop starts and the page can reach its LocalUiServer. On Windows it is a service
+/// The 24/7 service is this program started with --service-worker --profile NAME --profile-dir DIR;
+/// the worker publishes its <see cref="ServiceBridgeState"/> (PublishBridgeState at start,
+/// ClearBridgeState on exit) so desktop starts and the page can reach its LocalUiServer. On Windows it is a service
 /// registered with sc.exe through an elevated process and hosted by
 /// <see cref="VeltevioWindowsService"/>; elsewhere ServiceControllerStandIn starts and stops the
 /// worker process.
@@ -58,7 +58,7 @@ public static class ServiceInstallationManager
     /// </summary>
     internal static string StateDirectory => Path.Combine(Environment.GetFolderPath(OperatingSystem.IsWindows()
         ? Environment.SpecialFolder.CommonApplicationData
-        : Environment.SpecialFolder.LocalApplicationData), "Veltevio");
+        : Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Veltevio");
 
     private static string ProgramDirectory => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
 
@@ -189,10 +189,12 @@ public static class ServiceInstallationManager
         }
     }
 
-    /// <summary>Written by the --service-worker start once its LocalUiServer listens.</summary>
-    public static ServiceBridgeState PublishBridgeState(int port, string token, string id, string formattedId, string alias)
+    /// <summary>
+    /// Written by the --service-worker start once its LocalUiServer listens (Pid = this process,
+    /// UpdatedAtUtc = now: an install waits for a bridge newer than its own start).
+    /// </summary>
+    public static void PublishBridgeState(ServiceBridgeState state)
     {
-        var state = new ServiceBridgeState(port, token, Environment.ProcessId, id, formattedId, alias, DateTimeOffset.UtcNow);
         Directory.CreateDirectory(StateDirectory);
         var temp = $"{BridgeStatePath}.{Environment.ProcessId}.tmp";
         File.WriteAllText(temp, string.Empty);
@@ -204,7 +206,6 @@ public static class ServiceInstallationManager
 
         File.WriteAllText(temp, VeltevioJson.Serialize(state));
         File.Move(temp, BridgeStatePath, overwrite: true);
-        return state;
     }
 
     /// <summary>Removes the bridge state on the worker's exit, if it is still this process's.</summary>
@@ -252,8 +253,12 @@ public static class ServiceInstallationManager
         return (dotnet, [Path.Combine(directory, name + ".dll")]);
     }
 
-    private static string[] WorkerArguments(string profileDir) =>
-        [ServiceWorkerArgument, "--profile-dir", Path.GetFullPath(profileDir).TrimEnd(Path.DirectorySeparatorChar)];
+    /// <summary>--profile gives the profile's name, --profile-dir its folder (the worker may run as another user).</summary>
+    private static string[] WorkerArguments(string profileDir)
+    {
+        var directory = Path.GetFullPath(profileDir).TrimEnd(Path.DirectorySeparatorChar);
+        return [ServiceWorkerArgument, "--profile", Path.GetFileName(directory), "--profile-dir", directory];
+    }
 
     private static async Task<ServiceBridgeState?> WaitForBridgeAsync(DateTimeOffset startedAt)
     {
@@ -354,7 +359,7 @@ public static class ServiceInstallationManager
     private static async Task<ServiceOperationResult> RunScriptAsync(string script, bool elevate, string okMessage, string failMessage)
     {
         var path = Path.Combine(Path.GetTempPath(), $"veltevio-service-{Guid.NewGuid():N}.cmd");
-        await File.WriteAllTextAsync(path, script, new UTF8Encoding(false));
+        await File.WriteAllTextAsync(path, script.ReplaceLineEndings("\r\n"), new UTF8Encoding(false));
         var startInfo = new ProcessStartInfo("cmd.exe", $"/d /c \"\"{path}\"\"")
         {
             UseShellExecute = elevate,
