@@ -43,9 +43,11 @@ internal static class ServiceControllerStandIn
         await StopAsync(Read());
         Directory.CreateDirectory(ServiceInstallationManager.StateDirectory);
         var log = Path.Combine(ServiceInstallationManager.StateDirectory, "service-worker.log");
-        // sh gives the worker stdio of its own and then execs it, so the pid started is the worker's.
+        // sh gives the worker stdio of its own and, through setsid, a session of its own (a Ctrl+C
+        // meant for the desktop start does not stop the service), then execs it, so the pid
+        // started is the worker's.
         var startInfo = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
-        foreach (var part in (string[])["-c", "log=$1; shift; exec \"$@\" </dev/null >>\"$log\" 2>&1", "sh", log, fileName, .. arguments])
+        foreach (var part in (string[])["-c", "log=$1; shift; exec setsid \"$@\" </dev/null >>\"$log\" 2>&1", "sh", log, fileName, .. arguments])
         {
             startInfo.ArgumentList.Add(part);
         }

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.Json;
 using Veltevio.Host.Agent;
 using Veltevio.Host.Bridge;
@@ -18,19 +19,28 @@ public sealed class AgentHarness : IAsyncDisposable
     public LocalUiServer Ui { get; }
     public HttpClient Http { get; }
 
-    private AgentHarness(string profileName, int[] discoveryPorts)
+    private AgentHarness(string profileName, int[] discoveryPorts, string? updateManifestUrl)
     {
-        Agent = new VeltevioAgentRuntime(ProfileDirectory, profileName, customDiscoveryPorts: discoveryPorts);
+        Agent = new VeltevioAgentRuntime(ProfileDirectory, profileName, customDiscoveryPorts: discoveryPorts, customUpdateManifestUrl: updateManifestUrl);
         Ui = new LocalUiServer(Agent);
         Http = new HttpClient();
     }
 
-    public static async Task<AgentHarness> StartAsync(string profileName = "default", int[]? discoveryPorts = null)
+    /// <summary>
+    /// beforeStart runs once the local interface answers and before the agent starts (relay,
+    /// LAN beacons).
+    /// </summary>
+    public static async Task<AgentHarness> StartAsync(string profileName = "default", int[]? discoveryPorts = null, string? updateManifestUrl = null, Func<AgentHarness, Task>? beforeStart = null)
     {
-        var harness = new AgentHarness(profileName, discoveryPorts ?? [Interlocked.Increment(ref _nextDiscoveryPort)]);
+        var harness = new AgentHarness(profileName, discoveryPorts ?? [Interlocked.Increment(ref _nextDiscoveryPort)], updateManifestUrl);
         await harness.Ui.StartAsync();
         harness.Http.BaseAddress = new Uri($"http://127.0.0.1:{harness.Ui.Port}/");
         harness.Http.DefaultRequestHeaders.Add("X-Veltevio-Token", harness.Ui.AuthToken);
+        if (beforeStart is not null)
+        {
+            await beforeStart(harness);
+        }
+
         harness.Agent.Start();
         return harness;
     }
@@ -71,6 +81,57 @@ public sealed class AgentHarness : IAsyncDisposable
     {
         using var response = await Http.PostAsJsonAsync(path, body);
         return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    /// <summary>
+    /// Both agents on the relay; the viewer asks for a desktop session, the host approves it with
+    /// these permissions. Returns the session id once both sides have it.
+    /// </summary>
+    public static async Task<string> OpenSessionAsync(RelayHarness relay, AgentHarness viewer, AgentHarness host, object permissions)
+    {
+        await viewer.ConnectToRelayAsync(relay);
+        await host.ConnectToRelayAsync(relay);
+        await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode = "desktop" });
+        var request = (await host.WaitForStateAsync(s => s.GetProperty("incomingRequests").GetArrayLength() == 1)).GetProperty("incomingRequests")[0];
+        await host.PostAsync("api/incoming/respond", new { requestId = request.GetProperty("requestId").GetString(), approve = true, permissions });
+        await host.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1);
+        return (await viewer.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1))
+            .GetProperty("activeSessions")[0].GetProperty("sessionId").GetString()!;
+    }
+
+    /// <summary>
+    /// The page's socket: /ui-ws with the token in the query, as the page opens it.
+    /// </summary>
+    public async Task<ClientWebSocket> ConnectUiSocketAsync()
+    {
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Ui.Port}/ui-ws?token={Ui.AuthToken}"), CancellationToken.None);
+        return socket;
+    }
+
+    /// <summary>
+    /// Reads whole messages from the page's socket until one satisfies the condition (15 s at
+    /// most) and returns it.
+    /// </summary>
+    public static async Task<byte[]> ReceiveUntilAsync(ClientWebSocket socket, Func<WebSocketMessageType, byte[], bool> condition)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        var buffer = new byte[1 << 16];
+        while (true)
+        {
+            using var message = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer, timeout.Token);
+                message.Write(buffer, 0, result.Count);
+            }
+            while (!result.EndOfMessage);
+            if (condition(result.MessageType, message.ToArray()))
+            {
+                return message.ToArray();
+            }
+        }
     }
 
     public async ValueTask DisposeAsync()

@@ -13,6 +13,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
 {
     private const string MagicHeader = "VELTEVIO_LAN_V1";
     private static readonly int[] DefaultPorts = [48960, 48961, 48962, 48963, 48964];
+    private static readonly IPAddress LoopbackBroadcast = IPAddress.Parse("127.255.255.255");
     /// <summary>
     /// Keyed by beacon Id, case-insensitive, so ids differing only in case replace the same peer.
     /// </summary>
@@ -124,8 +125,9 @@ public sealed class LanDiscoveryService : IAsyncDisposable
         // Sent to loopback as well as broadcast so instances on the same machine see each other.
         foreach (var port in _ports)
         {
-            // Loopback delivery
-            try { await sender.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, port)); } catch { }
+            // Loopback delivery, as a broadcast: a unicast reaches only one of the sockets that
+            // share the port, the loopback broadcast reaches them all.
+            try { await sender.SendAsync(bytes, bytes.Length, new IPEndPoint(LoopbackBroadcast, port)); } catch { }
             // Broadcast delivery
             try { await sender.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Broadcast, port)); } catch { }
         }

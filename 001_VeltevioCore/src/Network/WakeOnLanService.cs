@@ -128,8 +128,6 @@ public static class WakeOnLanService
         return packet;
     }
 
-    public static Task SendMagicPacketAsync(string mac) => SendLocalBroadcastAsync(mac, null, default);
-
     /// <summary>
     /// Sends the magic packet to the given broadcast address (the limited broadcast when none is
     /// given) on each Wake-on-LAN port; returns how many datagrams left.

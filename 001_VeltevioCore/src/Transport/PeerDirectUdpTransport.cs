@@ -180,17 +180,6 @@ public sealed class PeerDirectUdpTransport : IDisposable
         return SendSealed(peer, plain);
     }
 
-    /// <summary>Sends a packet already sealed with EncryptP2pPacket to the peer; nothing when the direct path is down.</summary>
-    public Task SendAsync(byte[] sealedPacket)
-    {
-        if (_peer is { } peer)
-        {
-            SendRaw(peer, sealedPacket);
-        }
-
-        return Task.CompletedTask;
-    }
-
     /// <summary>
     /// Splits the frame into fragments and sends them paced to the rate set by the quality profile.
     /// Frames must be sent one after another: the receiver counts a frame as lost once a newer one

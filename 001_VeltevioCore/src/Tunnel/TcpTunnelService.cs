@@ -135,6 +135,8 @@ public sealed class TcpTunnelService : IAsyncDisposable
                 if (_pipes.TryRemove(kv.Key, out var pipe))
                 {
                     pipe.OpenAckTcs?.TrySetResult(new TunnelChannelMessage("open_ack", kv.Key, null, 0, null, false, "Sessione chiusa."));
+                    // The virtual adapter's flow learns the pipe is gone and closes its client.
+                    try { pipe.VirtualCloseCallback?.Invoke(); } catch { }
                     pipe.Dispose();
                 }
             }

@@ -407,6 +407,11 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                         {
                             InputInjector.ReleaseAllPressedInputs();
                         }
+                        if (!permUpd.Permissions.AllowPrivacyScreen)
+                        {
+                            // The host lifted its shield when it revoked the permission.
+                            s.View.PrivacyShieldActive = false;
+                        }
                         NotifyStateChanged();
                     }
                 }
@@ -458,13 +463,13 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                     var wolData = env.ReadData<WakeOnLanDispatchPayload>();
                     if (wolData != null && Veltevio.Core.Network.WakeOnLanService.TryNormalizeMacAddress(wolData.MacAddress, out var normMac))
                     {
-                        // The magic packet is sent in the background. Failures are ignored, so the
-                        // relay gets no reply from here.
+                        // The magic packet is sent in the background, to the broadcast address the
+                        // sender chose. Failures are ignored, so the relay gets no reply from here.
                         _ = Task.Run(async () =>
                         {
                             try
                             {
-                                await Veltevio.Core.Network.WakeOnLanService.SendMagicPacketAsync(normMac);
+                                await Veltevio.Core.Network.WakeOnLanService.SendLocalBroadcastAsync(normMac, wolData.BroadcastIp, default);
                             }
                             catch { }
                         });

@@ -87,6 +87,8 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     private async Task HandleInteractiveViewerFrameAsync(LiveSessionInternal session, byte[] rawTdf2Bytes, bool viaDirectP2p)
     {
         if (!TileDeltaFrameCodec.TryUnpackTdf2(rawTdf2Bytes, out var packet)) return;
+        // A host that sends TDF2 speaks the binary format, so keyframe requests can use it too.
+        session.PeerSupportsTdf2Binary = true;
 
         // 1. ACK (direct p2p, altrimenti relay)
         long captureTimestampUtc = packet.Sequence;
@@ -173,12 +175,13 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         }
 
         // 4. Composizione registrazione video
-        if (session.Recorder != null)
+        // Read once: ToggleRecording may stop the recording on another thread meanwhile.
+        if (session.Recorder is { } recorder)
         {
-            session.RecordingCompositor ??= new ViewerRecordingCompositor();
-            var nativeDataUri = session.RecordingCompositor.ApplyAndEncodeBase64(packet);
+            var compositor = session.RecordingCompositor ??= new ViewerRecordingCompositor();
+            var nativeDataUri = compositor.ApplyAndEncodeBase64(packet);
             if (!string.IsNullOrEmpty(nativeDataUri))
-                session.Recorder.AppendFrame(packet.FullWidth, packet.FullHeight, nativeDataUri);
+                recorder.AppendFrame(packet.FullWidth, packet.FullHeight, nativeDataUri);
         }
 
         // 5. Trasmissione pacchetti binari alla WebView

@@ -440,7 +440,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 NotifyStateChanged();
                 return;
             case "send_sas":
-                var (ok, detail) = NativeSasSender.TrySendSas();
+                var (ok, detail) = session.View.Permissions.AllowInput ? NativeSasSender.TrySendSas() : (false, "Il controllo remoto non è consentito in questa sessione.");
                 await SendEncryptedChannelAsync(session, "control", new SessionControlMessage("sas_result", QualityProfile: detail, Enabled: ok));
                 return;
             default:

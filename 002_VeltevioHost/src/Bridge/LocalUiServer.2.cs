@@ -640,8 +640,15 @@ public sealed partial class LocalUiServer : IAsyncDisposable
                 return BadReq("Annotazione non valida.");
             }
 
-            await _agent.SendViewerAnnotationAsync(dto.SessionId, dto.Annotation);
-            return Results.Json(new { ok = true }, VeltevioJson.Options);
+            try
+            {
+                await _agent.SendViewerAnnotationAsync(dto.SessionId, dto.Annotation);
+                return Results.Json(new { ok = true }, VeltevioJson.Options);
+            }
+            catch (Exception ex)
+            {
+                return BadReq(ex.Message);
+            }
         });
 
         // REST: Stato Industrial VPN WireGuard
@@ -942,18 +949,33 @@ public sealed partial class LocalUiServer : IAsyncDisposable
             var uploadedPaths = new List<string>();
             // Paths that exist neither as a file nor as a folder are skipped without a message.
             // The returned list holds only the paths that were uploaded, in input order.
-            foreach (var localPath in dto.Paths)
+            try
             {
-                if (File.Exists(localPath) || Directory.Exists(localPath))
+                foreach (var localPath in dto.Paths)
                 {
-                    // Uploads run one at a time. The next path is sent only after the previous
-                    // upload finishes.
-                    var remoteResult = await _agent.UploadFileToRemoteAsync(dto.SessionId, localPath, dto.TargetRemotePath ?? string.Empty);
-                    uploadedPaths.Add(remoteResult);
+                    if (File.Exists(localPath) || Directory.Exists(localPath))
+                    {
+                        // Uploads run one at a time. The next path is sent only after the previous
+                        // upload finishes.
+                        var remoteResult = await _agent.UploadFileToRemoteAsync(dto.SessionId, localPath, dto.TargetRemotePath ?? string.Empty);
+                        uploadedPaths.Add(remoteResult);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                return BadReq(ex.Message);
             }
 
             return Results.Json(new { ok = true, uploadedPaths }, VeltevioJson.Options);
+        });
+
+        // REST: Upload del contenuto di file rilasciati nella pagina (multipart o JSON Base64)
+        // (A body that returns the result keeps it off the RequestDelegate overload, which would
+        // drop the IResult.)
+        app.MapPost("/api/files/drop-upload-content", async (HttpContext ctx) =>
+        {
+            return await HandleDropUploadAsync(ctx);
         });
 
         // REST: Upsert preset tunnel TCP/OPC UA
