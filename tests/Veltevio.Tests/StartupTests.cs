@@ -19,13 +19,18 @@ public class StartupTests
     }
 
     [Fact]
-    public async Task RequestWithoutTokenIsRefused()
+    public async Task PageAndScriptAreServedWithoutTokenWhileApiStaysClosed()
     {
         await using var harness = await AgentHarness.StartAsync();
-        using var anonymous = new HttpClient();
+        using var anonymous = new HttpClient { BaseAddress = harness.Http.BaseAddress };
 
-        using var response = await anonymous.GetAsync($"http://127.0.0.1:{harness.Ui.Port}/api/state");
+        using var page = await anonymous.GetAsync("/");
+        using var script = await anonymous.GetAsync("/app.js");
+        using var api = await anonymous.GetAsync("/api/state");
 
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("app.js", await page.Content.ReadAsStringAsync());
+        Assert.Equal("text/javascript", script.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(HttpStatusCode.Unauthorized, api.StatusCode);
     }
 }
