@@ -87,11 +87,11 @@ public sealed class AgentHarness : IAsyncDisposable
     /// Both agents on the relay; the viewer asks for a desktop session, the host approves it with
     /// these permissions. Returns the session id once both sides have it.
     /// </summary>
-    public static async Task<string> OpenSessionAsync(RelayHarness relay, AgentHarness viewer, AgentHarness host, object permissions)
+    public static async Task<string> OpenSessionAsync(RelayHarness relay, AgentHarness viewer, AgentHarness host, object permissions, string mode = "desktop")
     {
         await viewer.ConnectToRelayAsync(relay);
         await host.ConnectToRelayAsync(relay);
-        await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode = "desktop" });
+        await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode });
         var request = (await host.WaitForStateAsync(s => s.GetProperty("incomingRequests").GetArrayLength() == 1)).GetProperty("incomingRequests")[0];
         await host.PostAsync("api/incoming/respond", new { requestId = request.GetProperty("requestId").GetString(), approve = true, permissions });
         await host.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1);

@@ -29,14 +29,8 @@ public class FileTransferTests
             var relay = await RelayHarness.StartAsync();
             var viewer = await AgentHarness.StartAsync("viewer");
             var host = await AgentHarness.StartAsync("host");
-            await viewer.ConnectToRelayAsync(relay);
-            await host.ConnectToRelayAsync(relay);
-            await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode = "files" });
-            var request = (await host.WaitForStateAsync(s => s.GetProperty("incomingRequests").GetArrayLength() == 1)).GetProperty("incomingRequests")[0];
-            await host.PostAsync("api/incoming/respond", new { requestId = request.GetProperty("requestId").GetString(), approve = true, permissions });
-            var session = (await viewer.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1)).GetProperty("activeSessions")[0];
-            await host.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1);
-            return new Pair { Relay = relay, Viewer = viewer, Host = host, SessionId = session.GetProperty("sessionId").GetString()! };
+            var sessionId = await AgentHarness.OpenSessionAsync(relay, viewer, host, permissions, "files");
+            return new Pair { Relay = relay, Viewer = viewer, Host = host, SessionId = sessionId };
         }
 
         public async Task<JsonElement> ListRemoteAsync(string path)

@@ -17,14 +17,7 @@ public class NetworkTests
         var relay = await RelayHarness.StartAsync();
         var viewer = await AgentHarness.StartAsync("viewer");
         var host = await AgentHarness.StartAsync("host");
-        await viewer.ConnectToRelayAsync(relay);
-        await host.ConnectToRelayAsync(relay);
-        await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode = "desktop" });
-        var request = (await host.WaitForStateAsync(s => s.GetProperty("incomingRequests").GetArrayLength() == 1)).GetProperty("incomingRequests")[0];
-        await host.PostAsync("api/incoming/respond", new { requestId = request.GetProperty("requestId").GetString(), approve = true, permissions = new { } });
-        await host.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1);
-        var session = (await viewer.WaitForStateAsync(s => s.GetProperty("activeSessions").GetArrayLength() == 1)).GetProperty("activeSessions")[0];
-        return (relay, viewer, host, session.GetProperty("sessionId").GetString()!);
+        return (relay, viewer, host, await AgentHarness.OpenSessionAsync(relay, viewer, host, new { }));
     }
 
     private static TcpListener StartEchoServer(IPAddress address)
