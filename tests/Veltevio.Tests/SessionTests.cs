@@ -56,8 +56,8 @@ public class SessionTests
         await host.WaitForStateAsync(s => Sessions(s)[0].GetProperty("chatMessages").EnumerateArray().Any(m => m.GetProperty("text").GetString() == "ciao host"));
 
         await viewer.PostAsync("api/sessions/close", new { sessionId });
-        var hostAfter = await host.WaitForStateAsync(s => Sessions(s).Length == 0);
-        var viewerAfter = await viewer.GetStateAsync();
+        var hostAfter = await host.WaitForStateAsync(s => Sessions(s).Length == 0 && s.GetProperty("auditEntries").GetArrayLength() == 1);
+        var viewerAfter = await viewer.WaitForStateAsync(s => s.GetProperty("auditEntries").GetArrayLength() == 1);
         Assert.Empty(Sessions(viewerAfter));
         Assert.Equal(host.Id, viewerAfter.GetProperty("auditEntries")[0].GetProperty("remoteId").GetString());
         Assert.Equal("incoming", hostAfter.GetProperty("auditEntries")[0].GetProperty("direction").GetString());
