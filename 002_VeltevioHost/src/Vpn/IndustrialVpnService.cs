@@ -2,12 +2,13 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Veltevio.Core.Protocol;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace Veltevio.Host.Vpn;
 
@@ -355,10 +356,9 @@ public sealed class IndustrialVpnService
             }
         }
 
-        // New Curve25519 key pair: 32 random bytes, clamped as X25519 requires.
-        var privateKey = RandomNumberGenerator.GetBytes(32);
-        privateKey[0] &= 248;
-        privateKey[31] = (byte)((privateKey[31] & 127) | 64);
+        // New Curve25519 key pair, clamped as X25519 (and WireGuard) requires.
+        var privateKey = new byte[X25519PrivateKeyParameters.KeySize];
+        new X25519PrivateKeyParameters(new SecureRandom()).Encode(privateKey, 0);
         var privateBase64 = Convert.ToBase64String(privateKey);
         _profile = new IndustrialVpnProfileStoreModel(
             DefaultTunnelName, privateBase64, DerivePublicKey(privateBase64), string.Empty, string.Empty, string.Empty, [], DefaultKeepaliveSeconds);
@@ -381,64 +381,8 @@ public sealed class IndustrialVpnService
         return !string.IsNullOrWhiteSpace(base64) && Convert.TryFromBase64String(base64.Trim(), buffer, out var written) && written == 32;
     }
 
-    internal static string DerivePublicKey(string privateKeyBase64)
-    {
-        var basePoint = new byte[32];
-        basePoint[0] = 9;
-        return Convert.ToBase64String(X25519(Convert.FromBase64String(privateKeyBase64.Trim()), basePoint));
-    }
-
-    /// <summary>X25519 scalar multiplication (RFC 7748 §5, Montgomery ladder).</summary>
-    internal static byte[] X25519(byte[] scalar, byte[] uCoordinate)
-    {
-        var p = BigInteger.Pow(2, 255) - 19;
-        BigInteger Mod(BigInteger v) => (v % p + p) % p;
-
-        var k = (byte[])scalar.Clone();
-        k[0] &= 248;
-        k[31] = (byte)((k[31] & 127) | 64);
-        var u = (byte[])uCoordinate.Clone();
-        u[31] &= 127;
-
-        var x1 = new BigInteger(u, isUnsigned: true);
-        BigInteger x2 = 1, z2 = 0, x3 = x1, z3 = 1;
-        var swap = 0;
-        for (var t = 254; t >= 0; t--)
-        {
-            var bit = (k[t >> 3] >> (t & 7)) & 1;
-            if ((swap ^ bit) == 1)
-            {
-                (x2, x3) = (x3, x2);
-                (z2, z3) = (z3, z2);
-            }
-
-            swap = bit;
-            var a = Mod(x2 + z2);
-            var aa = a * a % p;
-            var b = Mod(x2 - z2);
-            var bb = b * b % p;
-            var e = Mod(aa - bb);
-            var c = Mod(x3 + z3);
-            var d = Mod(x3 - z3);
-            var da = d * a % p;
-            var cb = c * b % p;
-            x3 = Mod((da + cb) * (da + cb));
-            z3 = Mod(x1 * Mod((da - cb) * (da - cb)));
-            x2 = aa * bb % p;
-            z2 = Mod(e * (aa + 121665 * e));
-        }
-
-        if (swap == 1)
-        {
-            (x2, x3) = (x3, x2);
-            (z2, z3) = (z3, z2);
-        }
-
-        var result = x2 * BigInteger.ModPow(z2, p - 2, p) % p;
-        var output = new byte[32];
-        result.TryWriteBytes(output, out _, isUnsigned: true);
-        return output;
-    }
+    internal static string DerivePublicKey(string privateKeyBase64) =>
+        Convert.ToBase64String(new X25519PrivateKeyParameters(Convert.FromBase64String(privateKeyBase64.Trim())).GeneratePublicKey().GetEncoded());
 
     internal static async Task<(int ExitCode, string Output)> RunProcessAsync(string fileName, params string[] arguments)
     {
