@@ -106,21 +106,46 @@ public class RemoteViewTests
         await using var _ = relay;
         await using var __ = viewer;
         await using var ___ = host;
+        // A square drawn before the recording that nothing changes later: every recorded frame
+        // must still show it.
+        var unchanged = Color.FromArgb(0x30, 0x80 | Environment.TickCount & 0x7F, 0x50);
+        using (var page = await viewer.ConnectUiSocketAsync())
+        {
+            await NextFrameAsync(page, sessionId, f => f.IsKeyframe);
+            FillSquare(652, 460, unchanged);
+            await NextFrameAsync(page, sessionId, f => f.Tiles.Any(t => t.X <= 652 && t.X + t.Width >= 692 && t.Y <= 460 && t.Y + t.Height >= 500));
+        }
+
         Assert.False((await host.PostAsync("api/sessions/record", new { sessionId })).GetProperty("ok").GetBoolean());
 
         var recordingId = (await viewer.PostAsync("api/sessions/record", new { sessionId })).GetProperty("recordingId").GetString();
         Assert.NotNull(recordingId);
-        await viewer.WaitForStateAsync(s => s.GetProperty("recordings").EnumerateArray().Any(r =>
-            r.GetProperty("recordingId").GetString() == recordingId && r.GetProperty("frameCount").GetInt32() > 0));
+        int FrameCount(JsonElement state) => state.GetProperty("recordings").EnumerateArray()
+            .Where(r => r.GetProperty("recordingId").GetString() == recordingId).Select(r => r.GetProperty("frameCount").GetInt32()).FirstOrDefault();
+        await viewer.WaitForStateAsync(s => FrameCount(s) > 0);
+
+        // After the keyframe, a change elsewhere on the screen is recorded as a delta frame.
+        var color = Color.FromArgb(0x80 | Environment.TickCount & 0x7F, 0xC0, 0x40);
+        var recorded = FrameCount(await viewer.GetStateAsync());
+        for (int drawn = 0; FrameCount(await viewer.GetStateAsync()) == recorded; drawn++)
+        {
+            Assert.True(drawn < 50, "Nessun frame delta registrato.");
+            FillSquare(drawn % 5 * 64 + 12, 300, color);
+            await Task.Delay(200);
+        }
+
         var stopped = await viewer.PostAsync("api/sessions/record", new { sessionId });
         Assert.False(Session(stopped.GetProperty("state")).GetProperty("isRecording").GetBoolean());
 
         var recording = await viewer.Http.GetFromJsonAsync<JsonElement>($"api/recordings/{recordingId}");
         Assert.Equal(host.Id, recording.GetProperty("header").GetProperty("peerId").GetString());
-        var first = recording.GetProperty("frames")[0];
-        using (var image = Decode(Convert.FromBase64String(first.GetProperty("jpegBase64").GetString()!)))
+        Assert.True(recording.GetProperty("frames").GetArrayLength() > 1);
+        foreach (var frame in recording.GetProperty("frames").EnumerateArray())
         {
-            Assert.Equal(first.GetProperty("width").GetInt32(), image.Width);
+            using var image = Decode(Convert.FromBase64String(frame.GetProperty("jpegBase64").GetString()!));
+            Assert.Equal(frame.GetProperty("width").GetInt32(), image.Width);
+            var pixel = image.GetPixel(672, 480);
+            Assert.InRange(Math.Abs(pixel.R - unchanged.R) + Math.Abs(pixel.G - unchanged.G) + Math.Abs(pixel.B - unchanged.B), 0, 40);
         }
 
         var deleted = await viewer.PostAsync("api/recordings/delete", new { recordingId });
