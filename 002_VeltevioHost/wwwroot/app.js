@@ -214,8 +214,8 @@ function onlineDot(id) {
 }
 const isFav = id => list(S.favorites).some(f => normId(f) === normId(id));
 const hasPw = id => list(S.savedTargetIds).some(f => normId(f) === normId(id));
-function wake(id, mac) {
-    act("/api/wol/wake", { id: id || null, macAddress: mac || null, broadcastIp: null }, "Wake-on-LAN", r => r.message);
+function wake(id, mac, broadcastIp) {
+    act("/api/wol/wake", { id: id || null, macAddress: mac || null, broadcastIp: broadcastIp || null }, "Wake-on-LAN", r => r.message);
 }
 function peerActions(id, mac) {
     return [btn("Connetti", () => connectTo(id, "desktop")), btn("File", () => connectTo(id, "files")),
@@ -792,7 +792,7 @@ function setupForms() {
     }, "Rubrica", "Contatto salvato.").then(r => r && f.reset()));
     onSubmit("fCred", (f, d) => act("/api/credentials/save", { target: d.target.trim(), alias: d.alias || null, password: d.password }, "Password", "Password memorizzata.")
         .then(r => r && f.reset()));
-    onSubmit("fWol", (f, d) => wake(d.id.trim(), d.macAddress.trim()));
+    onSubmit("fWol", (f, d) => wake(d.id.trim(), d.macAddress.trim(), d.broadcastIp.trim()));
 
     $("fileSess").addEventListener("change", () => { panes.remote.sid = $("fileSess").value; listPane("remote", ""); });
     onSubmit("fPaths", (f, d) => { const p = pathsFromText(d.paths || ""); if (p.length) uploadPaths($("fileSess").value, p).then(() => f.reset()); });
