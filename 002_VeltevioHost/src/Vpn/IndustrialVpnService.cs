@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -208,12 +209,13 @@ public sealed class IndustrialVpnService
     }
 
     /// <summary>
-    /// True when <paramref name="path"/> carries an Authenticode signature whose signer subject
-    /// names <paramref name="publisher"/>. Only Windows reads Authenticode; elsewhere false.
+    /// True when Windows verifies the Authenticode signature of <paramref name="path"/> (file hash
+    /// and certificate chain, WinVerifyTrust) and the signer subject names
+    /// <paramref name="publisher"/>. Only Windows reads Authenticode; elsewhere false.
     /// </summary>
     public static bool VerifyAuthenticodeSignature(string path, string publisher)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() || !WinVerifyTrustFile(path))
             return false;
 
         try
@@ -229,6 +231,48 @@ public sealed class IndustrialVpnService
             return false;
         }
     }
+
+    /// <summary>
+    /// WinVerifyTrust with WINTRUST_ACTION_GENERIC_VERIFY_V2, no UI and revocation checked on the
+    /// whole chain; true only when it answers success.
+    /// </summary>
+    private static unsafe bool WinVerifyTrustFile(string path)
+    {
+        fixed (char* filePath = path)
+        {
+            var file = new WINTRUST_FILE_INFO { cbStruct = (uint)sizeof(WINTRUST_FILE_INFO), pcwszFilePath = (nint)filePath };
+            var data = new WINTRUST_DATA
+            {
+                cbStruct = (uint)sizeof(WINTRUST_DATA),
+                dwUIChoice = 2, // WTD_UI_NONE
+                fdwRevocationChecks = 1, // WTD_REVOKE_WHOLECHAIN
+                dwUnionChoice = 1, // WTD_CHOICE_FILE
+                pFile = (nint)(&file),
+            };
+            var genericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            return WinVerifyTrust(-1, ref genericVerifyV2, ref data) == 0;
+        }
+    }
+
+    private struct WINTRUST_FILE_INFO
+    {
+        public uint cbStruct;
+        public nint pcwszFilePath, hFile, pgKnownSubject;
+    }
+
+    private struct WINTRUST_DATA
+    {
+        public uint cbStruct;
+        public nint pPolicyCallbackData, pSIPClientData;
+        public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public nint pFile;
+        public uint dwStateAction;
+        public nint hWVTStateData, pwszURLReference;
+        public uint dwProvFlags, dwUIContext;
+        public nint pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll")][DefaultDllImportSearchPaths(DllImportSearchPath.System32)] private static extern int WinVerifyTrust(nint hwnd, ref Guid actionId, ref WINTRUST_DATA data);
 
     private IndustrialVpnStatusDto BuildStatus(string? dump, string? message)
     {
