@@ -48,8 +48,8 @@ public class RemoteControlTests
 
     private static InjectedInputEvent[] Injected(AgentHarness host) => ((LoggingInputBackend)host.Agent.InputInjector.Backend).Events;
 
-    /// <summary>Reads the page socket until the Ctrl+Alt+Canc toast arrives and returns its message.</summary>
-    private static async Task<string> ReadSasToastAsync(ClientWebSocket ws)
+    /// <summary>Reads the page socket until a toast with this title arrives and returns its message.</summary>
+    private static async Task<string> ReadToastAsync(ClientWebSocket ws, string title)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         var buffer = new byte[1 << 20];
@@ -66,7 +66,7 @@ public class RemoteControlTests
 
             var message = result.MessageType == WebSocketMessageType.Text ? JsonDocument.Parse(buffer.AsMemory(0, length)).RootElement : default;
             if (message.ValueKind == JsonValueKind.Object && message.GetProperty("type").GetString() == "toast"
-                && message.GetProperty("data").GetProperty("title").GetString() == "Ctrl+Alt+Canc")
+                && message.GetProperty("data").GetProperty("title").GetString() == title)
             {
                 return message.GetProperty("data").GetProperty("message").GetString()!;
             }
@@ -83,13 +83,15 @@ public class RemoteControlTests
         var monitor = host.Agent.ScreenCapture.GetMonitors(false).Single(m => m.Index == 0);
         using var ws = await OpenPageSocketAsync(viewer);
 
-        await SendMouseMoveAsync(ws, sessionId, 0.25, 0.5);
-        await SendJsonAsync(ws, Input(sessionId, new { kind = "mousedown", normX = 0.75, normY = 0.25, monitorIndex = 0, button = 2 }));
+        // The binary move's 16-bit position still lands on the exact pixel (0.75 of the width).
+        await SendMouseMoveAsync(ws, sessionId, 0.75, 0.5);
+        await SendJsonAsync(ws, Input(sessionId, new { kind = "mousedown", normX = 0.25, normY = 0.25, monitorIndex = 0, button = 2 }));
         await SendJsonAsync(ws, Input(sessionId, new { kind = "keydown", virtualKey = 0x41, keyCode = "KeyA" }));
-        await host.WaitForStateAsync(_ => Injected(host).Any(e => e.Kind == "keydown") && Injected(host).Any(e => e.Kind == "mousemove" && e.X == monitor.X + monitor.Width / 4));
+        await host.WaitForStateAsync(_ => Injected(host).Any(e => e.Kind == "keydown") && Injected(host).Any(e => e is { Kind: "mousedown", Button: 2 })
+            && Injected(host).Any(e => e.Kind == "mousemove" && e.Y == monitor.Y + monitor.Height / 2));
         var events = Injected(host);
-        Assert.Contains(events, e => e.Kind == "mousemove" && e.Y == monitor.Y + monitor.Height / 2);
-        Assert.Contains(events, e => e is { Kind: "mousedown", Button: 2 } && e.X == monitor.X + monitor.Width * 3 / 4 && e.Y == monitor.Y + monitor.Height / 4);
+        Assert.Equal(monitor.X + monitor.Width * 3 / 4, events.First(e => e.Kind == "mousemove" && e.Y == monitor.Y + monitor.Height / 2).X);
+        Assert.Contains(events, e => e is { Kind: "mousedown", Button: 2 } && e.X == monitor.X + monitor.Width / 4 && e.Y == monitor.Y + monitor.Height / 4);
         Assert.Contains(events, e => e is { Kind: "keydown", VirtualKey: 0x41 });
 
         await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowInput = false } });
@@ -128,27 +130,48 @@ public class RemoteControlTests
 
         await viewer.PostAsync("api/sessions/privacy", new { sessionId, enabled = true });
         await viewer.WaitForStateAsync(s => Session(s).GetProperty("privacyShieldActive").GetBoolean());
+        using var ws = await OpenPageSocketAsync(viewer);
         await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowPrivacyScreen = false } });
         Assert.False(host.Agent.OverlayHost.IsPrivacyActive);
         await viewer.WaitForStateAsync(s => !Session(s).GetProperty("privacyShieldActive").GetBoolean());
-        var refused = await viewer.PostAsync("api/sessions/privacy", new { sessionId, enabled = true });
-        Assert.False(refused.GetProperty("ok").GetBoolean());
+        await viewer.PostAsync("api/sessions/privacy", new { sessionId, enabled = true });
+        Assert.Contains("non consentito", await ReadToastAsync(ws, "Schermo privacy"));
+        Assert.False(host.Agent.OverlayHost.IsPrivacyActive);
+        Assert.False(Session(await viewer.GetStateAsync()).GetProperty("privacyShieldActive").GetBoolean());
     }
 
+    /// <summary>Off Windows the host's overlay shows each annotation as an "[overlay]" line on the console.</summary>
     [Fact]
     public async Task AnnotationIsRefusedOnceTheHostRevokesIt()
     {
-        var (relay, viewer, host, sessionId) = await StartSessionAsync();
-        await using var _ = relay;
-        await using var __ = viewer;
-        await using var ___ = host;
-        var stroke = new { sessionId, annotation = new { action = "stroke", points = new[] { new { x = 0.1, y = 0.1 }, new { x = 0.2, y = 0.2 } } } };
+        var console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(log));
+        try
+        {
+            var (relay, viewer, host, sessionId) = await StartSessionAsync();
+            await using var _ = relay;
+            await using var __ = viewer;
+            await using var ___ = host;
+            var stroke = new { sessionId, annotation = new { action = "stroke", points = new[] { new { x = 0.1, y = 0.1 }, new { x = 0.2, y = 0.2 } } } };
+            int Drawn() => log.ToString().Split('\n').Count(l => l.StartsWith("[overlay] annotazione sul monitor"));
 
-        Assert.True((await viewer.PostAsync("api/sessions/annotation", stroke)).GetProperty("ok").GetBoolean());
-        await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowAnnotations = false } });
-        await viewer.WaitForStateAsync(s => !Session(s).GetProperty("permissions").GetProperty("allowAnnotations").GetBoolean());
-        var refused = await viewer.PostAsync("api/sessions/annotation", stroke);
-        Assert.False(refused.GetProperty("ok").GetBoolean());
+            await viewer.PostAsync("api/sessions/annotation", stroke);
+            await host.WaitForStateAsync(_ => Drawn() == 1);
+            await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowAnnotations = false } });
+            Assert.Contains("[overlay] annotazioni cancellate", log.ToString());
+            await viewer.WaitForStateAsync(s => !Session(s).GetProperty("permissions").GetProperty("allowAnnotations").GetBoolean());
+
+            // The chat that follows on the same relay link is handled after the stroke.
+            await viewer.PostAsync("api/sessions/annotation", stroke);
+            await viewer.PostAsync("api/sessions/chat", new { targetId = sessionId, text = "dopo" });
+            await host.WaitForStateAsync(s => Session(s).GetProperty("chatMessages").GetArrayLength() == 1);
+            Assert.Equal(1, Drawn());
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 
     [Fact]
@@ -161,10 +184,10 @@ public class RemoteControlTests
         using var ws = await OpenPageSocketAsync(viewer);
 
         await viewer.PostAsync("api/sessions/sas", new { sessionId });
-        Assert.Contains("VeltevioService", await ReadSasToastAsync(ws));
+        Assert.Contains("VeltevioService", await ReadToastAsync(ws, "Ctrl+Alt+Canc"));
 
         await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowInput = false } });
         await viewer.PostAsync("api/sessions/sas", new { sessionId });
-        Assert.Contains("non è consentito", await ReadSasToastAsync(ws));
+        Assert.Contains("non è consentito", await ReadToastAsync(ws, "Ctrl+Alt+Canc"));
     }
 }

@@ -614,27 +614,11 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     public Task SendRemoteSasAsync(string sessionId) =>
         SendEncryptedChannelAsync(ViewerSession(sessionId), "control", new SessionControlMessage("send_sas"));
 
-    public async Task SetRemotePrivacyShieldAsync(string sessionId, bool enabled)
-    {
-        var session = ViewerSession(sessionId);
-        if (enabled && !session.View.Permissions.AllowPrivacyScreen)
-        {
-            throw new InvalidOperationException("Lo schermo privacy non è consentito in questa sessione.");
-        }
+    public Task SetRemotePrivacyShieldAsync(string sessionId, bool enabled) =>
+        SendEncryptedChannelAsync(ViewerSession(sessionId), "control", new SessionControlMessage("set_privacy", Enabled: enabled));
 
-        await SendEncryptedChannelAsync(session, "control", new SessionControlMessage("set_privacy", Enabled: enabled));
-    }
-
-    public async Task SendViewerAnnotationAsync(string sessionId, AnnotationChannelMessage annotation)
-    {
-        var session = ViewerSession(sessionId);
-        if (!session.View.Permissions.AllowAnnotations)
-        {
-            throw new InvalidOperationException("Le annotazioni non sono consentite in questa sessione.");
-        }
-
-        await SendEncryptedChannelAsync(session, "annotation", annotation);
-    }
+    public Task SendViewerAnnotationAsync(string sessionId, AnnotationChannelMessage annotation) =>
+        SendEncryptedChannelAsync(ViewerSession(sessionId), "annotation", annotation);
 
     public Task SendViewerInputAsync(string sessionId, RemoteInputMessage input) =>
         SendEncryptedChannelAsync(ViewerSession(sessionId), "input", input);

@@ -107,5 +107,5 @@ public sealed class NativeInputInjector
 
     /// <summary>Maps a 0..1 position to a pixel inside [origin, origin + size - 1].</summary>
     internal static int ToPixel(int origin, int size, double normalized)
-        => origin + Math.Clamp((int)Math.Floor(normalized * size), 0, size - 1);
+        => origin + Math.Clamp((int)Math.Round(normalized * size), 0, size - 1);
 }
