@@ -1,6 +1,6 @@
+using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Text.Json;
-using Veltevio.Core.Audio;
 
 namespace Veltevio.Tests;
 
@@ -9,12 +9,13 @@ public class AudioTests
 {
     private static JsonElement Session(JsonElement state) => state.GetProperty("activeSessions")[0];
 
-    private static bool IsAudio(WebSocketMessageType type, byte[] data, out DecodedAudioPacket packet)
+    private static bool IsAudio(WebSocketMessageType type, byte[] data, out byte[] packet)
     {
-        packet = default;
+        packet = [];
         var message = type == WebSocketMessageType.Text ? JsonDocument.Parse(data).RootElement : default;
-        return message.ValueKind == JsonValueKind.Object && message.GetProperty("type").GetString() == "audio"
-            && AudioPacketCodec.TryDecode(message.GetProperty("data").GetProperty("packetBase64").GetBytesFromBase64(), out _, out packet);
+        if (message.ValueKind != JsonValueKind.Object || message.GetProperty("type").GetString() != "audio") return false;
+        packet = message.GetProperty("data").GetProperty("packetBase64").GetBytesFromBase64();
+        return true;
     }
 
     /// <summary>
@@ -41,13 +42,16 @@ public class AudioTests
         await using var host = await AgentHarness.StartAsync("host");
         var sessionId = await AgentHarness.OpenSessionAsync(relay, viewer, host, new { });
         using var page = await viewer.ConnectUiSocketAsync();
-        DecodedAudioPacket packet = default;
+        byte[] packet = [];
         await AgentHarness.ReceiveUntilAsync(page, (type, data) => IsAudio(type, data, out packet));
 
-        // The stand-in's tone: 48 kHz stereo, a 440 Hz sine of amplitude 8000, which obeys
-        // s[n+1] + s[n-1] = 2cos(w)s[n].
-        Assert.Equal((48000, 2), (packet.SampleRate, packet.Channels));
-        var left = packet.Samples.Where((_, i) => i % 2 == 0).ToArray();
+        // Read as the page does: [seq:8 BE][sampleRate:4 BE][channels:2 BE][bits:2 BE][16-bit LE
+        // interleaved samples]. The stand-in's tone: 48 kHz stereo, a 440 Hz sine of amplitude
+        // 8000, which obeys s[n+1] + s[n-1] = 2cos(w)s[n].
+        Assert.Equal((48000, 2, 16), (BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(8)),
+            BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(12)), BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(14))));
+        Assert.Equal(0, (packet.Length - 16) % 4);
+        var left = Enumerable.Range(0, (packet.Length - 16) / 4).Select(i => BinaryPrimitives.ReadInt16LittleEndian(packet.AsSpan(16 + i * 4))).ToArray();
         Assert.InRange(left.Max(s => Math.Abs((int)s)), 7900, 8000);
         var twoCos = 2 * Math.Cos(2 * Math.PI * 440 / 48000);
         Assert.All(Enumerable.Range(1, left.Length - 2), n => Assert.InRange(left[n + 1] + left[n - 1] - twoCos * left[n], -3, 3));

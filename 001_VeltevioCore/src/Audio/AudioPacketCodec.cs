@@ -24,29 +24,6 @@ public static class AudioPacketCodec
     }
 
     /// <summary>
-    /// Refuses packets with another sample width, no channels, or a sample count that does not
-    /// fill whole frames.
-    /// </summary>
-    public static bool TryDecode(ReadOnlySpan<byte> packet, out long sequence, out DecodedAudioPacket decoded)
-    {
-        sequence = 0;
-        decoded = default;
-        if (packet.Length < HeaderBytes) return false;
-        int sampleRate = BinaryPrimitives.ReadInt32BigEndian(packet.Slice(8, 4));
-        int channels = BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(12, 2));
-        int bits = BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(14, 2));
-        var data = packet.Slice(HeaderBytes);
-        if (sampleRate <= 0 || channels == 0 || bits != 16 || data.Length % (2 * channels) != 0) return false;
-
-        var samples = new short[data.Length / 2];
-        for (int i = 0; i < samples.Length; i++)
-            samples[i] = BinaryPrimitives.ReadInt16LittleEndian(data.Slice(i * 2, 2));
-        sequence = BinaryPrimitives.ReadInt64BigEndian(packet.Slice(0, 8));
-        decoded = new DecodedAudioPacket(samples, sampleRate, channels);
-        return true;
-    }
-
-    /// <summary>
     /// Payload of direct datagram channel 2 (P2pDatagramChannels.Audio): [seq:8BE][encoded packet].
     /// </summary>
     public static byte[] PackP2pAudioDatagram(long seq, byte[] encoded)

@@ -355,16 +355,9 @@ public static class TileDeltaFrameCodec
         string qualityProfile,
         EncodedDirtyTile[] tiles)
     {
-        // The reader's limits are enforced here too, so every packed frame unpacks.
-        if (width <= 0 || width > 16384) throw new ArgumentOutOfRangeException(nameof(width));
-        if (height <= 0 || height > 16384) throw new ArgumentOutOfRangeException(nameof(height));
-        if (tiles.Length > 256) throw new ArgumentOutOfRangeException(nameof(tiles));
-
         int length = HeaderBytes;
         foreach (var tile in tiles)
         {
-            if (tile.Width == 0 || tile.Height == 0 || tile.X + tile.Width > width || tile.Y + tile.Height > height || tile.JpegBytes is not { Length: > 0 })
-                throw new ArgumentOutOfRangeException(nameof(tiles));
             length += 12 + tile.JpegBytes.Length;
         }
 
