@@ -1,8 +1,11 @@
 // Stands in for the WireGuard programs (wireguard.exe /installtunnelservice and
 // /uninstalltunnelservice, wg.exe show NAME dump) on machines without WireGuard for Windows.
 // "Installing" the engine leaves a marker; installing a tunnel reads the .conf as WireGuard does
-// (sections, keys, Base64 keys of 32 bytes) and records it in a file of its own, which makes the
-// tunnel "up"; uninstalling removes that record. No traffic is sent anywhere.
+// (sections, keys, Base64 keys of 32 bytes, Address and AllowedIPs as IP/prefix lists, Endpoint
+// as host:port) and records it in a file of its own, which makes the tunnel "up"; uninstalling
+// removes that record. No traffic is sent anywhere.
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Veltevio.Host.Vpn;
 
@@ -36,8 +39,17 @@ internal sealed class WireGuardStandIn(string stateDirectory) : IWireGuardTools
             ?? throw new InvalidOperationException("Unable to parse configuration: missing [Interface] section");
         if (!IsKey(iface.Values.GetValueOrDefault("PrivateKey")))
             throw new InvalidOperationException("Unable to parse configuration: invalid PrivateKey");
-        if (sections.Any(s => s.Is("Peer") && !IsKey(s.Values.GetValueOrDefault("PublicKey"))))
-            throw new InvalidOperationException("Unable to parse configuration: invalid peer PublicKey");
+        if (iface.Values.TryGetValue("Address", out var address) && !IsPrefixList(address))
+            throw new InvalidOperationException($"Unable to parse configuration: invalid Address '{address}'");
+        foreach (var peer in sections.Where(s => s.Is("Peer")).Select(s => s.Values))
+        {
+            if (!IsKey(peer.GetValueOrDefault("PublicKey")))
+                throw new InvalidOperationException("Unable to parse configuration: invalid peer PublicKey");
+            if (peer.TryGetValue("AllowedIPs", out var allowed) && !IsPrefixList(allowed))
+                throw new InvalidOperationException($"Unable to parse configuration: invalid AllowedIPs '{allowed}'");
+            if (peer.TryGetValue("Endpoint", out var endpoint) && !IsEndpoint(endpoint))
+                throw new InvalidOperationException($"Unable to parse configuration: invalid Endpoint '{endpoint}'");
+        }
 
         Directory.CreateDirectory(stateDirectory);
         File.WriteAllText(TunnelRecord(tunnelName), text, new UTF8Encoding(false));
@@ -102,6 +114,28 @@ internal sealed class WireGuardStandIn(string stateDirectory) : IWireGuardTools
         }
 
         return sections;
+    }
+
+    /// <summary>A comma-separated list of IP or IP/prefix entries; an empty value is an empty list.</summary>
+    private static bool IsPrefixList(string value) =>
+        value.Length == 0 || value.Split(',', StringSplitOptions.TrimEntries).All(entry =>
+        {
+            var parts = entry.Split('/');
+            return parts.Length <= 2 && IPAddress.TryParse(parts[0], out var ip)
+                && (parts[0].Contains(':') || parts[0].Count(c => c == '.') == 3)
+                && (parts.Length == 1 || int.TryParse(parts[1], out var prefix) && prefix >= 0 && prefix <= (ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128));
+        });
+
+    /// <summary>host:port or [IPv6]:port, with a port from 1 to 65535.</summary>
+    private static bool IsEndpoint(string value)
+    {
+        var colon = value.LastIndexOf(':');
+        if (colon <= 0 || !ushort.TryParse(value[(colon + 1)..], out var port) || port == 0)
+            return false;
+        var host = value[..colon];
+        return host.StartsWith('[') && host.EndsWith(']')
+            ? IPAddress.TryParse(host[1..^1], out _)
+            : !host.Contains(':') && Uri.CheckHostName(host) != UriHostNameType.Unknown;
     }
 
     private static bool IsKey(string? base64)

@@ -1,6 +1,6 @@
 // Stand-in for the Veltevio relay server: routes the agents' text envelopes and binary "TRB"
-// packets by device id (notes/relay-protocol.md §2-§4, §7). Everything sent is computed from what
-// the agents sent; session payloads stay encrypted end to end and are forwarded unchanged.
+// packets by device id. Everything sent is computed from what the agents sent; session payloads
+// stay encrypted end to end and are forwarded unchanged.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the Veltevio relay server's Team Vault store (notes/relay-protocol.md §5a): keeps
+// Stand-in for the Veltevio relay server's Team Vault store: keeps
 // one encrypted TeamVaultEnvelope per vault id in memory, under
 // TeamVaultCrypto.BuildVaultEndpointBaseUrl(relayUrl) = http://HOST:PORT/team-vault. It stores the
 // verifier of the bearer token, never the token, and never sees plaintext.

@@ -1,4 +1,4 @@
-// Stand-in for the Veltevio update feed (notes/relay-protocol.md §5b), served by the relay
+// Stand-in for the Veltevio update feed, served by the relay
 // stand-in from the folder given with --update-feed FOLDER. The folder holds the package files
 // and a manifest.json in the RemoteReleaseManifest shape (camelCase) giving at least version and
 // fileName; GET /updates/manifest.json answers it with downloadUrl, fileSize and sha256 (and the
