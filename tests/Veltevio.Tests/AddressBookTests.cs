@@ -2,12 +2,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Veltevio.Core.Network;
 
 namespace Veltevio.Tests;
 
 /// <summary>
-/// Runs alone: the Wake-on-LAN test listens on 127.0.0.1:9, as WakeOnLanTests does.
+/// Runs alone: the Wake-on-LAN test listens on 127.0.0.1:9.
 /// </summary>
 [CollectionDefinition(nameof(AddressBookTests), DisableParallelization = true)]
 public class AddressBookCollection;
@@ -143,11 +142,14 @@ public class AddressBookTests
         Assert.True(woken.GetProperty("relayForwarded").GetBoolean());
         Assert.Equal("01:23:45:67:89:AB", woken.GetProperty("mac").GetString());
 
-        // One packet from the sender, one from the other agent on wol_execute.
+        // One packet from the sender, one from the other agent on wol_execute: 6 x 0xFF, then the
+        // MAC 16 times.
+        byte[] mac = [0x01, 0x23, 0x45, 0x67, 0x89, 0xAB];
+        byte[] magic = [.. Enumerable.Repeat((byte)0xFF, 6), .. Enumerable.Repeat(mac, 16).SelectMany(b => b)];
         for (var i = 0; i < 2; i++)
         {
             var packet = await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(15));
-            Assert.Equal(WakeOnLanService.BuildMagicPacket("01:23:45:67:89:AB"), packet.Buffer);
+            Assert.Equal(magic, packet.Buffer);
         }
 
         await AgentHarness.ReceiveUntilAsync(page, (_, m) => Encoding.UTF8.GetString(m).Contains("Wake-on-LAN inoltrato"));

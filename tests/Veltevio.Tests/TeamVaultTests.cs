@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Veltevio.Core.Security;
@@ -60,20 +61,26 @@ public class TeamVaultTests
     }
 
     [Fact]
-    public async Task AnotherTokenForTheSameVaultIsRefused()
+    public async Task SyncWithAVaultHeldUnderAnotherTokenIsRefused()
     {
         await using var relay = await StartRelayAsync();
         var relayUrl = RelayUrl(relay);
         await using var a = await StartMemberAsync("a", relayUrl);
-        await ConfigureAsync(a);
+        // The vault id of the passphrase, already held on the relay under another token.
         using var keys = TeamVaultCrypto.DeriveKeyMaterial(Passphrase);
         using var wrong = TeamVaultCrypto.DeriveKeyMaterial("un-altro-segreto");
         using var http = new HttpClient();
-
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"{TeamVaultCrypto.BuildVaultEndpointBaseUrl(relayUrl)}/{keys.VaultId}");
+        using var request = new HttpRequestMessage(HttpMethod.Put, $"{TeamVaultCrypto.BuildVaultEndpointBaseUrl(relayUrl)}/{keys.VaultId}")
+        {
+            Content = JsonContent.Create(new { vaultId = keys.VaultId, revision = 1, updatedAtUnixMs = 0, ciphertextBase64 = "AAAA" }),
+        };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", wrong.AuthTokenHex);
-        using var response = await http.SendAsync(request);
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(request)).StatusCode);
 
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        var refused = await a.PostAsync("api/team-vault/configure", new { vaultName = "Team", passphrase = Passphrase });
+
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Equal("Il server ha rifiutato le credenziali del Team Vault.", refused.GetProperty("error").GetString());
+        Assert.Equal(refused.GetProperty("error").GetString(), (await a.GetStateAsync()).GetProperty("teamVault").GetProperty("lastSyncError").GetString());
     }
 }

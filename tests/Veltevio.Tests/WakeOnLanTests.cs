@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Veltevio.Core.Network;
 
 namespace Veltevio.Tests;
@@ -23,22 +21,5 @@ public class WakeOnLanTests
     public void InvalidMacAddressesAreRefused(string? input)
     {
         Assert.False(WakeOnLanService.TryNormalizeMacAddress(input, out _));
-    }
-
-    [Fact]
-    public async Task MagicPacketIsSixFfThenSixteenMacs()
-    {
-        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9));
-
-        var sent = await WakeOnLanService.SendLocalBroadcastAsync("01-23-45-67-89-ab", "127.0.0.1", CancellationToken.None);
-        var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
-
-        Assert.Equal(2, sent);
-        Assert.Equal(102, packet.Length);
-        Assert.All(packet[..6], b => Assert.Equal(0xFF, b));
-        for (var i = 0; i < 16; i++)
-        {
-            Assert.Equal(new byte[] { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB }, packet[(6 + i * 6)..(12 + i * 6)]);
-        }
     }
 }
