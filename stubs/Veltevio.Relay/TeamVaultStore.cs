@@ -1,7 +1,7 @@
-// Stand-in for the Veltevio relay server's Team Vault store: keeps
-// one encrypted TeamVaultEnvelope per vault id in memory, under
-// TeamVaultCrypto.BuildVaultEndpointBaseUrl(relayUrl) = http://HOST:PORT/team-vault. It stores the
-// verifier of the bearer token, never the token, and never sees plaintext.
+// Stand-in for the Veltevio relay server's Team Vault store: keeps one encrypted TeamVaultEnvelope
+// per vault id in memory, under TeamVaultCrypto.BuildVaultEndpointBaseUrl(relayUrl) =
+// http://HOST:PORT/team-vault. It stores the verifier of the bearer token, never the token, and
+// never sees plaintext.
 using Veltevio.Core.Protocol;
 using Veltevio.Core.Security;
 using Veltevio.Core.Storage;

@@ -1,8 +1,8 @@
-// Stand-in for the Veltevio update feed, served by the relay
-// stand-in from the folder given with --update-feed FOLDER. The folder holds the package files
-// and a manifest.json in the RemoteReleaseManifest shape (camelCase) giving at least version and
-// fileName; GET /updates/manifest.json answers it with downloadUrl, fileSize and sha256 (and the
-// slim* ones when slimFileName is given) computed from the files as they are at that moment, and
+// Stand-in for the Veltevio update feed, served by the relay stand-in from the folder given with
+// --update-feed FOLDER. The folder holds the package files and a manifest.json in the
+// RemoteReleaseManifest shape (camelCase) giving at least version and fileName;
+// GET /updates/manifest.json answers it with downloadUrl, fileSize and sha256 (and the slim* ones
+// when slimFileName is given) computed from the files as they are at that moment, and
 // GET /updates/files/{name} serves the files.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -146,7 +146,10 @@ public class RemoteControlTests
     {
         var console = Console.Out;
         var log = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(log));
+        var writer = TextWriter.Synchronized(log);
+        Console.SetOut(writer);
+        // The synchronized writer locks itself, so reading under that lock sees whole lines.
+        string Log() { lock (writer) return log.ToString(); }
         try
         {
             var (relay, viewer, host, sessionId) = await StartSessionAsync();
@@ -154,12 +157,12 @@ public class RemoteControlTests
             await using var __ = viewer;
             await using var ___ = host;
             var stroke = new { sessionId, annotation = new { action = "stroke", points = new[] { new { x = 0.1, y = 0.1 }, new { x = 0.2, y = 0.2 } } } };
-            int Drawn() => log.ToString().Split('\n').Count(l => l.StartsWith("[overlay] annotazione sul monitor"));
+            int Drawn() => Log().Split('\n').Count(l => l.StartsWith("[overlay] annotazione sul monitor"));
 
             await viewer.PostAsync("api/sessions/annotation", stroke);
             await host.WaitForStateAsync(_ => Drawn() == 1);
             await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowAnnotations = false } });
-            Assert.Contains("[overlay] annotazioni cancellate", log.ToString());
+            Assert.Contains("[overlay] annotazioni cancellate", Log());
             await viewer.WaitForStateAsync(s => !Session(s).GetProperty("permissions").GetProperty("allowAnnotations").GetBoolean());
 
             // The chat that follows on the same relay link is handled after the stroke.
