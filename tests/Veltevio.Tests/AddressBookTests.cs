@@ -92,6 +92,22 @@ public class AddressBookTests
     }
 
     [Fact]
+    public async Task UnreadableWorkspaceAndPasswordFilesSurviveTheNextSave()
+    {
+        var profile = Path.Combine(Path.GetTempPath(), "veltevio-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(profile);
+        const string cut = "{\"contacts\":[{\"id\":\"111222333\",\"alias\":\"Linea 1\"}],";
+        File.WriteAllText(Path.Combine(profile, "workspace.json"), cut);
+        File.WriteAllText(Path.Combine(profile, "saved_passwords.json"), cut);
+        await using var a = await AgentHarness.StartAsync("alfa", profileDirectory: profile);
+
+        var saved = (await a.PostAsync("api/contacts/upsert", new { id = "123456789", savedPassword = "Segreta-123" })).GetProperty("state");
+        Assert.Equal(["123456789"], Strings(saved, "savedTargetIds"));
+        Assert.Equal(cut, File.ReadAllText(Path.Combine(profile, "workspace.json.bak")));
+        Assert.Equal(cut, File.ReadAllText(Path.Combine(profile, "saved_passwords.json.bak")));
+    }
+
+    [Fact]
     public async Task ContactsCsvOfOneAgentImportsIntoTheOther()
     {
         await using var a = await AgentHarness.StartAsync("alfa");

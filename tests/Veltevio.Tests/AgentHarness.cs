@@ -14,13 +14,14 @@ public sealed class AgentHarness : IAsyncDisposable
 {
     private static int _nextDiscoveryPort = 47000 + Environment.ProcessId % 500 * 20;
 
-    public string ProfileDirectory { get; } = Path.Combine(Path.GetTempPath(), "veltevio-tests", Guid.NewGuid().ToString("N"));
+    public string ProfileDirectory { get; }
     public VeltevioAgentRuntime Agent { get; }
     public LocalUiServer Ui { get; }
     public HttpClient Http { get; }
 
-    private AgentHarness(string profileName, int[] discoveryPorts, string? updateManifestUrl)
+    private AgentHarness(string profileName, int[] discoveryPorts, string? updateManifestUrl, string? profileDirectory)
     {
+        ProfileDirectory = profileDirectory ?? Path.Combine(Path.GetTempPath(), "veltevio-tests", Guid.NewGuid().ToString("N"));
         Agent = new VeltevioAgentRuntime(ProfileDirectory, profileName, customDiscoveryPorts: discoveryPorts, customUpdateManifestUrl: updateManifestUrl);
         Ui = new LocalUiServer(Agent);
         Http = new HttpClient();
@@ -28,11 +29,11 @@ public sealed class AgentHarness : IAsyncDisposable
 
     /// <summary>
     /// beforeStart runs once the local interface answers and before the agent starts (relay,
-    /// LAN beacons).
+    /// LAN beacons). profileDirectory, when given, is a folder the test has already filled.
     /// </summary>
-    public static async Task<AgentHarness> StartAsync(string profileName = "default", int[]? discoveryPorts = null, string? updateManifestUrl = null, Func<AgentHarness, Task>? beforeStart = null)
+    public static async Task<AgentHarness> StartAsync(string profileName = "default", int[]? discoveryPorts = null, string? updateManifestUrl = null, Func<AgentHarness, Task>? beforeStart = null, string? profileDirectory = null)
     {
-        var harness = new AgentHarness(profileName, discoveryPorts ?? [Interlocked.Increment(ref _nextDiscoveryPort)], updateManifestUrl);
+        var harness = new AgentHarness(profileName, discoveryPorts ?? [Interlocked.Increment(ref _nextDiscoveryPort)], updateManifestUrl, profileDirectory);
         await harness.Ui.StartAsync();
         harness.Http.BaseAddress = new Uri($"http://127.0.0.1:{harness.Ui.Port}/");
         harness.Http.DefaultRequestHeaders.Add("X-Veltevio-Token", harness.Ui.AuthToken);

@@ -124,6 +124,25 @@ public class NetworkTests
         Assert.Equal("lettura DB1", await RoundTripAsync(stream, "lettura DB1"));
         Assert.Equal(1, (await viewer.GetStateAsync()).GetProperty("virtualNic").GetProperty("activeTcpFlows").GetInt32());
 
+        // A client that closes first gets the engine's FIN, and its ACK ends the flow without an
+        // error in the engine's frame handling.
+        var engineErrors = 0;
+        EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> onError = (_, e) =>
+        {
+            if (e.Exception is ObjectDisposedException && Environment.StackTrace.Contains("VirtualPlcNetworkEngine"))
+                Interlocked.Increment(ref engineErrors);
+        };
+        AppDomain.CurrentDomain.FirstChanceException += onError;
+        using (var closing = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        {
+            closing.SetRawSocketOption(1, 25, device);
+            await closing.ConnectAsync(new IPEndPoint(plcAddress, ((IPEndPoint)echo.LocalEndpoint).Port)).WaitAsync(TimeSpan.FromSeconds(15));
+            closing.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0, await closing.ReceiveAsync(new byte[1]).WaitAsync(TimeSpan.FromSeconds(15)));
+        }
+
+        await viewer.WaitForStateAsync(s => s.GetProperty("virtualNic").GetProperty("activeTcpFlows").GetInt32() == 1);
+
         using var icmp = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
         icmp.SetRawSocketOption(1, 25, device);
         var echoRequest = new byte[] { 8, 0, 0, 0, 0x56, 0x4C, 0, 1, 1, 2, 3, 4 };
@@ -132,6 +151,8 @@ public class NetworkTests
         var reply = new byte[128];
         await icmp.ReceiveAsync(reply).WaitAsync(TimeSpan.FromSeconds(15));
         Assert.Equal(0, reply[20]);
+        AppDomain.CurrentDomain.FirstChanceException -= onError;
+        Assert.Equal(0, engineErrors);
 
         await host.PostAsync("api/sessions/permissions", new { sessionId, permissions = new { allowTcpTunnel = false } });
         Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(15)));

@@ -45,9 +45,10 @@ public sealed class LanDiscoveryService : IAsyncDisposable
 
         foreach (var port in _ports)
         {
+            UdpClient? listener = null;
             try
             {
-                var listener = new UdpClient();
+                listener = new UdpClient();
                 
                 // ReuseAddress lets several instances on one machine bind the same discovery port.
                 listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -61,6 +62,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
             }
             catch
             {
+                listener?.Dispose();
             }
         }
 
@@ -202,7 +204,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
             {
                 // TryRemove may lose to a concurrent refresh or prune; only a real removal raises
                 // the event.
-                if (_peers.TryRemove(kvp.Key, out _))
+                if (_peers.TryRemove(kvp))
                 {
                     removed = true;
                 }

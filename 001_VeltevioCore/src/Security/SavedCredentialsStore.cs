@@ -54,8 +54,8 @@ public sealed class SavedCredentialsStore
     public const string InternalTeamVaultTarget = "__team_vault_passphrase__";
 
     /// <summary>
-    /// Creates the profile directory if absent and loads the file at once, so a corrupt or
-    /// unreadable file yields an empty store rather than an exception.
+    /// Creates the profile directory if absent and loads the file at once, so a corrupt file
+    /// yields an empty store rather than an exception.
     /// </summary>
     public SavedCredentialsStore(string profileDirectory, DeviceIdentity identity)
     {
@@ -375,7 +375,9 @@ public sealed class SavedCredentialsStore
             }
             catch
             {
-                // corrupted → reset vuoto
+                // corrupted → reset vuoto, keeping the file as saved_passwords.json.bak so the next
+                // save cannot destroy it; a file that cannot even be copied raises the error.
+                File.Copy(_filePath, _filePath + ".bak", overwrite: true);
             }
         }
     }

@@ -131,6 +131,10 @@ public sealed class UnattendedAuthManager
                 tracker.WindowStartUtc = now;
                 tracker.LockedUntilUtc = null;
             }
+
+            // The attempt counts as a failure before hashing, so concurrent guesses cannot pass
+            // the check before any of them has been recorded; a valid password clears it below.
+            RegisterFailure(tracker, now);
         }
 
         UnattendedAccessModel model;
@@ -145,7 +149,6 @@ public sealed class UnattendedAuthManager
         // advance the lockout.
         if (!model.Enabled || string.IsNullOrEmpty(model.HashBase64) || string.IsNullOrEmpty(candidatePassword))
         {
-            RegisterFailure(tracker, now);
             return (false, tracker.LockedUntilUtc.HasValue && tracker.LockedUntilUtc.Value > now);
         }
 
@@ -173,7 +176,6 @@ public sealed class UnattendedAuthManager
             return (true, false);
         }
 
-        RegisterFailure(tracker, now);
         return (false, tracker.LockedUntilUtc.HasValue && tracker.LockedUntilUtc.Value > now);
     }
 

@@ -741,6 +741,9 @@ public sealed class WorkspaceStore
         }
         catch
         {
+            // The unreadable file is kept as workspace.json.bak, so the next save cannot destroy
+            // it; a file that cannot even be copied stops the start instead.
+            File.Copy(_filePath, _filePath + ".bak", overwrite: true);
             return new WorkspaceStateFile();
         }
     }

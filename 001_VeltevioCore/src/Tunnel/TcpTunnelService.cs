@@ -423,8 +423,13 @@ public sealed class TcpTunnelService : IAsyncDisposable
                             catch { }
                             finally
                             {
-                                if (_pipes.TryRemove(msg.ConnectionId, out var cleanP)) cleanP.Dispose();
-                                try { await sendAsync(new TunnelChannelMessage("close", msg.ConnectionId)); } catch { }
+                                // Only this pump's own pipe is removed, and no "close" is sent once
+                                // a repeated "open" has replaced it under the same id.
+                                if (_pipes.TryRemove(KeyValuePair.Create(msg.ConnectionId, pipe))) pipe.Dispose();
+                                if (!_pipes.ContainsKey(msg.ConnectionId))
+                                {
+                                    try { await sendAsync(new TunnelChannelMessage("close", msg.ConnectionId)); } catch { }
+                                }
                             }
                         });
                     }

@@ -102,7 +102,8 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
                 try { await RemotePipe.DisposeAsync().ConfigureAwait(false); } catch { }
             }
             try { Cts.Dispose(); } catch { }
-            try { Gate.Dispose(); } catch { }
+            // The gate is not disposed: a holder may still release it and a waiter still take it,
+            // even when the flow is disposed under the gate; it holds no handle.
         }
     }
 
@@ -602,8 +603,8 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
                         flow.PendingFromRemoteBeforeEst.Clear();
                     }
 
-                    // The remote close that arrived during SynReceived is applied now that the
-                    // flow is established.
+                    // A remote close that arrived before the handshake ended is applied now that
+                    // the flow is established.
                     if (flow.RemoteClosedPendingFin && flow.State == FlowState.Established)
                         await SendServerFinLockedAsync(flow).ConfigureAwait(false);
                 }
@@ -920,7 +921,7 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
                 {
                     if (flow.State == FlowState.Established)
                         await SendServerFinLockedAsync(flow).ConfigureAwait(false);
-                    else if (flow.State == FlowState.SynReceived)
+                    else if (flow.State is FlowState.SynReceived or FlowState.ConnectingRemote)
                         flow.RemoteClosedPendingFin = true;
                 }
                 finally
@@ -1266,7 +1267,7 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // Order: cancel, wait for the maintenance loop, then dispose the flows, so the loop is no
-        // longer touching gates that are about to be disposed.
+        // longer touching flows that are about to be disposed.
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
 
         try { _engineCts.Cancel(); } catch { }
