@@ -800,7 +800,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 var sw = Stopwatch.StartNew();
                 var elapsed = DateTimeOffset.UtcNow - session.LastSentFrameUtc;
                 var elapsedMs = elapsed.TotalMilliseconds;
-                var forceFrame = elapsedMs < 400;
+                var forceFrame = elapsedMs >= 400;
 
                 var frame = ScreenCapture.TryCaptureFrame(
                     session.View.SelectedMonitor,

@@ -146,9 +146,9 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
             // Capture-to-now time in milliseconds, clamped to 1..9999 so clock skew cannot produce
             // zero, negative or huge values.
             var transmitMs = (int)Math.Clamp(now.ToUnixTimeMilliseconds() - packet.CapturedAtUnixMs, 1, 9999);
-            // The relay estimate is written only while no latency above 1 ms is known, so a direct
-            // RTT already stored is not overwritten.
-            if (session.View.LatencyMs <= 1)
+            // The relay estimate is written only while no direct link is active, so the direct
+            // RTT is not overwritten.
+            if (session.P2pTransport?.IsDirectActive != true)
                 session.View.LatencyMs = transmitMs;
         }
 

@@ -606,8 +606,8 @@ public sealed class MainWindow : Form
         {
             BeginInvoke(() =>
             {
-                // The balloon appears only when the window is unfocused or hidden.
-                if (!Focused || !Visible)
+                // The balloon appears only when the window is not the active one or is hidden.
+                if (ActiveForm != this || !Visible)
                 {
                     _trayIcon.ShowBalloonTip(3500, title, msg, ToolTipIcon.Info);
                 }
