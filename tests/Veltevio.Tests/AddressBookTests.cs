@@ -23,8 +23,7 @@ public class AddressBookTests
         var relay = await RelayHarness.StartAsync();
         var a = await AgentHarness.StartAsync("alfa");
         var b = await AgentHarness.StartAsync("beta");
-        await a.ConnectToRelayAsync(relay);
-        await b.ConnectToRelayAsync(relay);
+        await AgentHarness.ConnectPairAsync(relay, a, b);
         return (relay, a, b);
     }
 

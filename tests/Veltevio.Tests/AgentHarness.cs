@@ -85,13 +85,25 @@ public sealed class AgentHarness : IAsyncDisposable
     }
 
     /// <summary>
+    /// Both agents on the relay. "connected" shows once the socket opens, before the relay has
+    /// taken the registration, so the first waits until it sees the second online as a favorite:
+    /// its own registration went before that lookup.
+    /// </summary>
+    public static async Task ConnectPairAsync(RelayHarness relay, AgentHarness first, AgentHarness second)
+    {
+        await first.ConnectToRelayAsync(relay);
+        await second.ConnectToRelayAsync(relay);
+        await first.PostAsync("api/favorites/toggle", new { id = second.Id });
+        await first.WaitForStateAsync(s => s.GetProperty("remoteOnlineMap").TryGetProperty(second.Id, out var online) && online.GetBoolean());
+    }
+
+    /// <summary>
     /// Both agents on the relay; the viewer asks for a desktop session, the host approves it with
     /// these permissions. Returns the session id once both sides have it.
     /// </summary>
     public static async Task<string> OpenSessionAsync(RelayHarness relay, AgentHarness viewer, AgentHarness host, object permissions, string mode = "desktop")
     {
-        await viewer.ConnectToRelayAsync(relay);
-        await host.ConnectToRelayAsync(relay);
+        await ConnectPairAsync(relay, viewer, host);
         await viewer.PostAsync("api/sessions/connect", new { target = host.Id, mode });
         var request = (await host.WaitForStateAsync(s => s.GetProperty("incomingRequests").GetArrayLength() == 1)).GetProperty("incomingRequests")[0];
         await host.PostAsync("api/incoming/respond", new { requestId = request.GetProperty("requestId").GetString(), approve = true, permissions });

@@ -14,8 +14,7 @@ public class SessionTests
         var relay = await RelayHarness.StartAsync();
         var viewer = await AgentHarness.StartAsync("viewer");
         var host = await AgentHarness.StartAsync("host");
-        await viewer.ConnectToRelayAsync(relay);
-        await host.ConnectToRelayAsync(relay);
+        await AgentHarness.ConnectPairAsync(relay, viewer, host);
         return (relay, viewer, host);
     }
 
@@ -37,9 +36,6 @@ public class SessionTests
         await using var _ = relay;
         await using var __ = viewer;
         await using var ___ = host;
-
-        await viewer.PostAsync("api/favorites/toggle", new { id = host.Id });
-        await viewer.WaitForStateAsync(s => s.GetProperty("remoteOnlineMap").TryGetProperty(host.Id, out var online) && online.GetBoolean());
 
         var (requestId, request) = await RequestAsync(viewer, host);
         await viewer.PostAsync("api/sessions/chat", new { targetId = requestId, text = "prima" });
