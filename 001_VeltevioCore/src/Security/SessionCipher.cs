@@ -123,8 +123,7 @@ public sealed class SessionCipher : IDisposable
             _encryptAes.Encrypt(nonce, plaintext, outBuf, tag, aad);
         }
 
-        Span<byte> cursor = combined;
-        packetMeta.AsSpan().CopyTo(cursor);
+        packetMeta.AsSpan().CopyTo(combined);
         return combined;
     }
 
@@ -200,8 +199,7 @@ public sealed class SessionCipher : IDisposable
             _encryptAes.Encrypt(nonce, plaintext, outBuf, tag, P2pAadBytes);
         }
 
-        Span<byte> cursor = combined;
-        packetMeta.AsSpan().CopyTo(cursor);
+        packetMeta.AsSpan().CopyTo(combined);
         return combined;
     }
 

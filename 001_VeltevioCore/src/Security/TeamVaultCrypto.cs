@@ -163,8 +163,7 @@ public static class TeamVaultCrypto
 
     public static string BuildVaultEndpointBaseUrl(string relayWsUrl)
     {
-        var trimmed = string.IsNullOrWhiteSpace(relayWsUrl) ? "wss://relay.example/veltevio/ws" : relayWsUrl.Trim();
-        var httpBase = trimmed;
+        var httpBase = string.IsNullOrWhiteSpace(relayWsUrl) ? WorkspaceStateFile.OfficialCloudRelayUrl : relayWsUrl.Trim();
         if (httpBase.StartsWith("wss://", StringComparison.OrdinalIgnoreCase))
         {
             httpBase = "https://" + httpBase.Substring("wss://".Length);

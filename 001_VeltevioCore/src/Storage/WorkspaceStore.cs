@@ -734,7 +734,7 @@ public sealed class WorkspaceStore
                 || string.Equals(loaded.Settings.RelayUrl, "wss://veltevio.203-0-113-10.sslip.io/ws", StringComparison.OrdinalIgnoreCase)
                 || string.IsNullOrWhiteSpace(loaded.Settings.RelayUrl))
             {
-                loaded.Settings = loaded.Settings with { RelayUrl = "wss://relay.example/veltevio/ws" };
+                loaded.Settings = loaded.Settings with { RelayUrl = WorkspaceStateFile.OfficialCloudRelayUrl };
             }
 
             return loaded;

@@ -67,8 +67,8 @@ public static class TileDeltaFrameCodec
             return false;
 
         byte flags = packet[4];
-        bool flagBit0 = (flags & 1) != 0;
-        bool flagBit1 = (flags & 2) != 0;
+        bool isKeyframe = (flags & 1) != 0;
+        bool cursorVisible = (flags & 2) != 0;
         int monitorIndex = packet[5];
         long sequence = BinaryPrimitives.ReadInt64BigEndian(packet.Slice(6, 8));
         int width = BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(14, 2));
@@ -117,7 +117,7 @@ public static class TileDeltaFrameCodec
         // a truncated or padded frame is never partly accepted.
         if (offset != packet.Length) return false;
 
-        unpacked = new UnpackedTdf2Frame(flagBit0, flagBit1, monitorIndex, sequence, width, height, capturedAtUnixMs, cursorX, cursorY, quality, tiles);
+        unpacked = new UnpackedTdf2Frame(isKeyframe, cursorVisible, monitorIndex, sequence, width, height, capturedAtUnixMs, cursorX, cursorY, quality, tiles);
         return true;
     }
 

@@ -152,7 +152,7 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
 
         // Mask in host order: /24 gives 0xFFFFFF00. The /0 branch never runs after the range
         // check, and would avoid a 32-bit shift.
-        _maskHostOrder = prefixLength == 0 ? 0u : unchecked((uint)(~((1u << (32 - prefixLength)) - 1)));
+        _maskHostOrder = prefixLength == 0 ? 0u : unchecked(~((1u << (32 - prefixLength)) - 1));
         _networkHostOrder = ToUInt32(networkAddress) & _maskHostOrder;
         _broadcastHostOrder = _networkHostOrder | ~_maskHostOrder;
         _localAdapterIpHostOrder = ToUInt32(localAdapterIp);
@@ -230,11 +230,11 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
                 $"La rete '{text}' è riservata (loopback/multicast/link-local) e non può essere usata per il ponte PLC.");
         }
 
-        var mask = unchecked((uint)(~((1u << (32 - prefix)) - 1u)));
+        var mask = unchecked(~((1u << (32 - prefix)) - 1u));
         var net = ToUInt32(network) & mask;
-        var broadcast = ToUInt32(network) & ~mask;
+        var hostBits = ToUInt32(network) & ~mask;
 
-        if (singleHost is null && broadcast != 0 && (net | broadcast) != (net | ~mask))
+        if (singleHost is null && hostBits != 0 && (net | hostBits) != (net | ~mask))
             singleHost = network;
 
         return (FromUInt32(net), prefix, singleHost);
@@ -245,7 +245,7 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
         int prefixLength,
         IEnumerable<IPAddress>? excludedAddresses = null)
     {
-        var mask = unchecked((uint)(~((1u << (32 - prefixLength)) - 1u)));
+        var mask = unchecked(~((1u << (32 - prefixLength)) - 1u));
         var net = ToUInt32(network) & mask;
         var broadcast = net | ~mask;
 
@@ -278,7 +278,7 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
 
     public static IPAddress PrefixLengthToSubnetMask(int prefixLength)
     {
-        var mask = prefixLength <= 0 ? 0u : unchecked((uint)(~((1u << (32 - prefixLength)) - 1)));
+        var mask = prefixLength <= 0 ? 0u : unchecked(~((1u << (32 - prefixLength)) - 1));
         return FromUInt32(mask);
     }
 
@@ -775,8 +775,8 @@ public sealed class VirtualPlcNetworkEngine : IAsyncDisposable
                 catch { }
             }
 
-            if (_flows.TryRemove(flow.Key, out var quietEntry))
-                await quietEntry.DisposeAsync().ConfigureAwait(false);
+            if (_flows.TryRemove(flow.Key, out var removedFlow))
+                await removedFlow.DisposeAsync().ConfigureAwait(false);
 
             var refusedRst = BuildTcpFrame(
                 flow.VirtualTargetMac,
