@@ -430,8 +430,8 @@ public sealed partial class LocalUiServer : IAsyncDisposable
 
             // ok is always true. The deleted flag reports whether anything was actually removed,
             // so deleting a missing recording is not an error.
-            var ok = _agent.DeleteRecording(dto.RecordingId);
-            return Results.Json(new { ok = true, deleted = ok, state = _agent.BuildFullStateSnapshot() }, VeltevioJson.Options);
+            var deleted = _agent.DeleteRecording(dto.RecordingId);
+            return Results.Json(new { ok = true, deleted, state = _agent.BuildFullStateSnapshot() }, VeltevioJson.Options);
         });
 
         // REST: Chiudi sessione attiva

@@ -292,7 +292,7 @@ public sealed partial class LocalUiServer : IAsyncDisposable
     /// Payload for starting a session; a non-null ReplaceRequestId marks it as replacing an
     /// existing request rather than opening alongside it.
     /// </summary>
-    private sealed partial record ConnectSessionDto(
+    private sealed record ConnectSessionDto(
         string Target,
         string Mode,
         string? UnattendedPassword,

@@ -4,7 +4,7 @@ namespace Veltevio.Host.Bridge;
 
 public sealed partial class LocalUiServer : IAsyncDisposable
 {
-    private sealed partial record SelectQualityDto(string SessionId, string QualityProfile);
+    private sealed record SelectQualityDto(string SessionId, string QualityProfile);
     private sealed record SelectModeDto(string SessionId, string Mode);
     private sealed record ChatPostDto(string TargetId, string Text);
     private sealed record SendInviteDto(string Target, string Message, string Mode);
@@ -21,5 +21,5 @@ public sealed partial class LocalUiServer : IAsyncDisposable
         string[]? Tags, string? Notes, string? MacAddress = null, string? LastIpAddress = null,
         string? SavedPassword = null, bool? ForgetSavedPassword = null);
 
-    private sealed partial record WakeOnLanReqDto(string Id, string MacAddress, string BroadcastIp);
+    private sealed record WakeOnLanReqDto(string Id, string MacAddress, string BroadcastIp);
 }

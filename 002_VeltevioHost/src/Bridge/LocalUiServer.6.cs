@@ -4,7 +4,7 @@ namespace Veltevio.Host.Bridge;
 
 public sealed partial class LocalUiServer : IAsyncDisposable
 {
-    private sealed partial record StartTunnelDto(string SessionId, int LocalPort, string? TargetHost, int TargetPort);
+    private sealed record StartTunnelDto(string SessionId, int LocalPort, string? TargetHost, int TargetPort);
 
     private sealed record SessionToggleDto(string SessionId, bool Enabled);
     private sealed record UiSessionAnnotationPacket(string SessionId, AnnotationChannelMessage Annotation);

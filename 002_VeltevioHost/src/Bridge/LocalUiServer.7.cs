@@ -43,7 +43,7 @@ public sealed partial class LocalUiServer
                 totalByteCount += result.Count;
                 // Past 16 MB the message is still drained to its end but discarded, so the socket
                 // stays aligned on message boundaries; only beyond 64 MB is the connection closed.
-                if (totalByteCount > 16L * 1024 * 1024)
+                if (totalByteCount > MaxUiWsMessageBytes)
                 {
                     overLimit = true;
                     messageBuffer.SetLength(0);

@@ -387,7 +387,7 @@ public sealed class MainWindow : Form
         Size = new Size(1280, 820);
         MinimumSize = new Size(940, 620);
         BackColor = Color.FromArgb(13, 15, 19);
-        Padding = new Padding(4);
+        Padding = new Padding(ResizeBorderThickness);
         Controls.Add(_webView);
     }
 
@@ -511,7 +511,7 @@ public sealed class MainWindow : Form
                             // Messages over 16 MiB are still drained frame by frame to keep the
                             // socket in sync, but their bytes are dropped and the whole message is
                             // skipped.
-                            if (totalBytes > 16 * 1024 * 1024)
+                            if (totalBytes > LocalUiServer.MaxUiWsMessageBytes)
                             {
                                 oversized = true;
                                 ms.SetLength(0);
@@ -1573,8 +1573,8 @@ window.addEventListener('keydown', function (e) {
     private void OnWindowClosing(object? sender, FormClosingEventArgs e)
     {
         // Mantiene la console nascosta in tray quando agent attivo, non chiude mai l'host.
-        bool serviceExpert = _isServiceAttached || _startMinimizedToTray;
-        if (!serviceExpert && _localAgent is not null)
+        bool keepInTrayOnClose = _isServiceAttached || _startMinimizedToTray;
+        if (!keepInTrayOnClose && _localAgent is not null)
         {
             try
             {
@@ -1582,7 +1582,7 @@ window.addEventListener('keydown', function (e) {
                 // searching for the literal "role":"host" text, so the check depends on the
                 // serializer's property naming and compact spacing. Any failure leaves the window
                 // closable.
-                serviceExpert = VeltevioJson.Serialize<object>(_localAgent.BuildFullStateSnapshot())
+                keepInTrayOnClose = VeltevioJson.Serialize<object>(_localAgent.BuildFullStateSnapshot())
                     .Contains("\"role\":\"host\"", StringComparison.OrdinalIgnoreCase);
             }
             catch
@@ -1594,7 +1594,7 @@ window.addEventListener('keydown', function (e) {
         // Only a user-initiated close is turned into hide-to-tray; closes for shutdown, logoff or
         // Application.Exit, and the tray "exit" item (which sets _reallyExiting), fall through to
         // real teardown.
-        if (!_reallyExiting && serviceExpert && e.CloseReason == CloseReason.UserClosing)
+        if (!_reallyExiting && keepInTrayOnClose && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
             if (_isFullScreen)
