@@ -33,10 +33,9 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         }
 
         // A blank password counts as no password, and a supplied one is trimmed before use.
-        var providedPw = string.IsNullOrWhiteSpace(unattendedPassword) ? null : unattendedPassword!.Trim();
+        string? candidatePw = string.IsNullOrWhiteSpace(unattendedPassword) ? null : unattendedPassword.Trim();
         var usedSavedPassword = false;
 
-        string? candidatePw = providedPw;
         // A saved password is used only when none was typed and the caller did not ask to skip
         // saved credentials.
         if (candidatePw is null && !skipSavedPassword && SavedCredentials.TryGetPassword(normalized, out var saved))
@@ -452,7 +451,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         {
             // When the relay URL cannot be parsed, relayUri stays null and the link is treated as
             // not loopback.
-            System.Uri.TryCreate(Workspace.GetSnapshot().Settings.RelayUrl, System.UriKind.Absolute, out var relayUri);
+            Uri.TryCreate(Workspace.GetSnapshot().Settings.RelayUrl, UriKind.Absolute, out var relayUri);
             bool isLoopback = relayUri?.IsLoopback == true;
             session.P2pTransport = new PeerDirectUdpTransport(session.Cipher, null, isLoopback);
 
@@ -526,7 +525,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 // The direct datagram is tried first, then the binary relay channel, then the JSON
                 // control message for peers without the binary format.
                 if ((session.P2pTransport?.IsDirectActive ?? false) &&
-                    (session.P2pTransport?.TrySendDatagram(5, kfPayload)
+                    (session.P2pTransport?.TrySendDatagram(P2pDatagramChannels.KeyframeReq, kfPayload)
                         ?? false))
                 {
                     continue;
@@ -534,7 +533,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
                 if (session.PeerSupportsTdf2Binary)
                 {
-                    await SendBinaryRelayChannelAsync(session, 5, kfPayload.AsMemory(),
+                    await SendBinaryRelayChannelAsync(session, BinaryRelayChannels.KeyframeRequest, kfPayload.AsMemory(),
                         CancellationToken.None);
                     continue;
                 }
@@ -566,7 +565,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         var kfPayload = new byte[] { 1 };
         if (viaDirectP2p &&
             (session.P2pTransport?.IsDirectActive ?? false) &&
-            (session.P2pTransport?.TrySendDatagram(5, kfPayload)
+            (session.P2pTransport?.TrySendDatagram(P2pDatagramChannels.KeyframeReq, kfPayload)
                 ?? false))
         {
             return;
@@ -574,7 +573,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
         await SendBinaryRelayChannelAsync(
             session,
-            5,
+            BinaryRelayChannels.KeyframeRequest,
             kfPayload.AsMemory(),
             CancellationToken.None);
     }
@@ -690,11 +689,11 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
                 if (session.PeerSupportsTdf2Binary)
                 {
-                    var deltaFwcToDelta = Interlocked.Read(ref session.LastSentFrameSeq);
-                    var intraFwcToDelta = Interlocked.Read(ref session.LastAckedFrameSeq);
+                    var lastSentSeq = Interlocked.Read(ref session.LastSentFrameSeq);
+                    var lastAckedSeq = Interlocked.Read(ref session.LastAckedFrameSeq);
                     // Binary path: at most one unacked frame is allowed before waiting. Acks or
                     // wake-ups cut the 12 ms waits short.
-                    if (deltaFwcToDelta - intraFwcToDelta >= 2)
+                    if (lastSentSeq - lastAckedSeq >= 2)
                     {
                         // Troppi frame senza ACK: attende fino alla soglia di stallo, poi riallinea la sequenza.
                         var lastFrameSentTicks = Interlocked.Read(ref session.LastFrameSentStopwatchTicks);
@@ -712,7 +711,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
                         // After a stall everything but the last frame is treated as acked. On
                         // direct links a keyframe is also requested to repair possible loss.
-                        Interlocked.Exchange(ref session.LastAckedFrameSeq, deltaFwcToDelta - 1);
+                        Interlocked.Exchange(ref session.LastAckedFrameSeq, lastSentSeq - 1);
                         if (isDirectP2p)
                         {
                             session.DeltaCapture.RequestKeyframe();
@@ -740,10 +739,10 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                                 captured.CursorNormY);
                             var cursorSent = isDirectP2p &&
                                 session.P2pTransport is not null &&
-                                session.P2pTransport.TrySendDatagram(4, cursor);
+                                session.P2pTransport.TrySendDatagram(P2pDatagramChannels.CursorPos, cursor);
                             if (!cursorSent)
                             {
-                                await SendBinaryRelayChannelAsync(session, 4, cursor, ct);
+                                await SendBinaryRelayChannelAsync(session, BinaryRelayChannels.CursorUpdate, cursor, ct);
                             }
                         }
 
@@ -760,15 +759,15 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
                     Interlocked.Exchange(ref session.LastFrameSentStopwatchTicks, Stopwatch.GetTimestamp());
 
-                    bool sentOutVnet = false;
+                    bool sentDirect = false;
                     if (isDirectP2p && session.P2pTransport is not null)
                     {
-                        sentOutVnet = await session.P2pTransport.TrySendFramePacedAsync(captured.Tdf2Bytes, ct);
+                        sentDirect = await session.P2pTransport.TrySendFramePacedAsync(captured.Tdf2Bytes, ct);
                     }
 
-                    if (!sentOutVnet)
+                    if (!sentDirect)
                     {
-                        await SendBinaryRelayChannelAsync(session, 1, captured.Tdf2Bytes, ct);
+                        await SendBinaryRelayChannelAsync(session, BinaryRelayChannels.Tdf2Frame, captured.Tdf2Bytes, ct);
                     }
 
                     // Frame pacing targets 28 ms at best quality and 16 ms otherwise, minus the

@@ -7,6 +7,7 @@ using Veltevio.Core.Audio;
 using Veltevio.Core.Files;
 using Veltevio.Core.Protocol;
 using Veltevio.Core.Security;
+using Veltevio.Core.Transport;
 using Veltevio.Core.Tunnel;
 using Veltevio.Host.Native;
 using Veltevio.Host.Vpn;
@@ -87,7 +88,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                 p2pCachePayload ??= AudioPacketCodec.PackP2pAudioDatagram(seq, encodedPacket);
                 // A failed datagram send is not dropped: control falls through to the encrypted
                 // relay "audio" channel below, so the packet still reaches this session.
-                if (live.P2pTransport.TrySendDatagram(2, p2pCachePayload)) continue;
+                if (live.P2pTransport.TrySendDatagram(P2pDatagramChannels.Audio, p2pCachePayload)) continue;
             }
 
             // Base64 encoding is also done at most once per packet and reused for every session

@@ -30,12 +30,12 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     /// </summary>
     private async Task HandleBinaryRelayMessageAsync(ReadOnlyMemory<byte> rawPacket, CancellationToken ct)
     {
-        if (!TileDeltaFrameCodec.TryUnpackBinaryRelayHeader(rawPacket.Span, out var channel, out var senderIdHex, out _, out _))
+        if (!TileDeltaFrameCodec.TryUnpackBinaryRelayHeader(rawPacket.Span, out var channel, out var sessionId, out _, out _))
         {
             return;
         }
 
-        if (!_sessions.TryGetValue(senderIdHex, out var session))
+        if (!_sessions.TryGetValue(sessionId, out var session))
         {
             return;
         }
@@ -43,14 +43,14 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         byte[] plainBytes;
         try
         {
-            var userDataLen = rawPacket.Span[5];
-            var keyIdLen = rawPacket.Span[6];
+            var sessionIdLength = rawPacket.Span[5];
+            var tokenLength = rawPacket.Span[6];
             // Offset of the encrypted part: 7 fixed header bytes plus the two length bytes read at
-            // offsets 5 and 6. For example, userDataLen 4 and keyIdLen 2 give 7 + 4 + 2 = 13.
-            var authDataOffset = 7 + userDataLen + keyIdLen;
+            // offsets 5 and 6. For example, sessionIdLength 4 and tokenLength 2 give 7 + 4 + 2 = 13.
+            var payloadOffset = 7 + sessionIdLength + tokenLength;
             // The associated data joins the sender id and the channel name, so a packet decrypts
             // only under the channel it was sent on.
-            plainBytes = session.Cipher.Decrypt(rawPacket.Span[authDataOffset..], $"{senderIdHex}:{BinaryRelayChannels.ToChannelName(channel)}");
+            plainBytes = session.Cipher.Decrypt(rawPacket.Span[payloadOffset..], $"{sessionId}:{BinaryRelayChannels.ToChannelName(channel)}");
         }
         catch
         {
@@ -61,23 +61,23 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         // or one whose payload does not decode, falls through and is ignored.
         switch (channel)
         {
-            case 1 when session.View.Role == "viewer":
+            case BinaryRelayChannels.Tdf2Frame when session.View.Role == "viewer":
                 await HandleInteractiveViewerFrameAsync(session, plainBytes, false);
                 break;
-            case 2 when session.View.Role == "host" && TileDeltaFrameCodec.TryUnpackBinaryFrameAck(plainBytes, out var seqvt, out var capvt, out _):
-                RegisterHostFrameAck(session, seqvt, capvt, false);
+            case BinaryRelayChannels.FrameAck when session.View.Role == "host" && TileDeltaFrameCodec.TryUnpackBinaryFrameAck(plainBytes, out var sequence, out var capturedAt, out _):
+                RegisterHostFrameAck(session, sequence, capturedAt, false);
                 break;
             // Mouse moves are injected only while the session still grants input. A permissions
             // update can turn this off at any time.
-            case 3 when session.View.Role == "host" && session.View.Permissions.AllowInput && PeerDirectUdpTransport.TryDecodeMouseMove(plainBytes, out var monvt, out var xvt, out var yvt):
-                InputInjector.ApplyInput(true, true, ScreenCapture.GetMonitors(false), new RemoteInputMessage("mousemove", xvt, yvt, monvt, 0, 0, 0, null, null, 0));
+            case BinaryRelayChannels.MouseMove when session.View.Role == "host" && session.View.Permissions.AllowInput && PeerDirectUdpTransport.TryDecodeMouseMove(plainBytes, out var monitorIndex, out var x, out var y):
+                InputInjector.ApplyInput(true, true, ScreenCapture.GetMonitors(false), new RemoteInputMessage("mousemove", x, y, monitorIndex, 0, 0, 0, null, null, 0));
                 break;
-            case 4 when session.View.Role == "viewer" && TileDeltaFrameCodec.TryUnpackCursorPacket(plainBytes, out var moncvt, out var visvt, out var xcvt, out var ycvt):
-                EmitViewerCursorUpdate(session, moncvt, visvt, xcvt, ycvt);
+            case BinaryRelayChannels.CursorUpdate when session.View.Role == "viewer" && TileDeltaFrameCodec.TryUnpackCursorPacket(plainBytes, out var cursorMonitor, out var cursorVisible, out var cursorX, out var cursorY):
+                EmitViewerCursorUpdate(session, cursorMonitor, cursorVisible, cursorX, cursorY);
                 break;
             // A keyframe request also releases the ack signal, so capture restarts even when frame
             // acks are still outstanding.
-            case 5 when session.View.Role == "host":
+            case BinaryRelayChannels.KeyframeRequest when session.View.Role == "host":
                 session.DeltaCapture.RequestKeyframe();
                 ReleaseAckSignal(session);
                 break;
@@ -91,31 +91,31 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     /// </summary>
     private void HandleDirectControlDatagram(LiveSessionInternal session, byte channel, byte[] payload)
     {
-        if (channel == 4 && TileDeltaFrameCodec.TryUnpackCursorPacket(payload, out var cursorMonitor, out var cursorVisible, out var cursorX, out var cursorY))
+        if (channel == P2pDatagramChannels.CursorPos && TileDeltaFrameCodec.TryUnpackCursorPacket(payload, out var cursorMonitor, out var cursorVisible, out var cursorX, out var cursorY))
         {
             EmitViewerCursorUpdate(session, cursorMonitor, cursorVisible, cursorX, cursorY);
             return;
         }
 
-        if (channel == 2 && session.View.AudioEnabled && AudioPacketCodec.TryUnpackP2pAudioDatagram(payload, out _, out var encodedAudio))
+        if (channel == P2pDatagramChannels.Audio && session.View.AudioEnabled && AudioPacketCodec.TryUnpackP2pAudioDatagram(payload, out _, out var encodedAudio))
         {
             ViewerAudioReceived?.Invoke(new ViewerAudioEvent(session.View.SessionId, Convert.ToBase64String(encodedAudio)));
             return;
         }
 
-        if (channel == 1 && session.View.Permissions.AllowInput && PeerDirectUdpTransport.TryDecodeMouseMove(payload, out var monitorIndex, out var x, out var y))
+        if (channel == P2pDatagramChannels.MouseMove && session.View.Permissions.AllowInput && PeerDirectUdpTransport.TryDecodeMouseMove(payload, out var monitorIndex, out var x, out var y))
         {
             InputInjector.ApplyInput(true, true, ScreenCapture.GetMonitors(false), new RemoteInputMessage("mousemove", x, y, monitorIndex, 0, 0, 0, null, null, 0));
             return;
         }
 
-        if (channel == 3 && TileDeltaFrameCodec.TryUnpackBinaryFrameAck(payload, out var seq, out var capturedAt, out _))
+        if (channel == P2pDatagramChannels.FrameAck && TileDeltaFrameCodec.TryUnpackBinaryFrameAck(payload, out var seq, out var capturedAt, out _))
         {
             RegisterHostFrameAck(session, seq, capturedAt, true);
             return;
         }
 
-        if (channel == 5)
+        if (channel == P2pDatagramChannels.KeyframeReq)
         {
             session.DeltaCapture.RequestKeyframe();
             ReleaseAckSignal(session);
@@ -152,7 +152,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
     {
         // A TDF2 datagram starts with 'T','D','F',2 and is at least 34 bytes long. Its processing
         // is not awaited, so this handler returns at once.
-        if (rawBytes.Length >= 34 && rawBytes[0] == (byte)'T' && rawBytes[1] == (byte)'D' && rawBytes[2] == (byte)'F' && rawBytes[3] == 2)
+        if (rawBytes.Length >= TileDeltaFrameCodec.HeaderBytes && rawBytes[0] == (byte)'T' && rawBytes[1] == (byte)'D' && rawBytes[2] == (byte)'F' && rawBytes[3] == 2)
         {
             _ = HandleInteractiveViewerFrameAsync(session, rawBytes, true);
             return;
@@ -171,7 +171,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         // encrypted relay channel as well.
         if (p2p.IsDirectActive)
         {
-            p2p.TrySendDatagram(3, directAck);
+            p2p.TrySendDatagram(P2pDatagramChannels.FrameAck, directAck);
         }
 
         _ = SendEncryptedChannelAsync(session, "frame_ack", new FrameAckMessage(frame.Sequence, frame.CapturedAtUnixMs, receivedAt), CancellationToken.None);
@@ -287,7 +287,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                     {
                         foreach (var entry in resp.Peers)
                         {
-                            var normTarget = Veltevio.Core.Security.DeviceIdentity.NormalizeTarget(entry.Query);
+                            var normTarget = DeviceIdentity.NormalizeTarget(entry.Query);
                             // Online state is stored under both the normalized query and the
                             // resolved id, so lookups by either key succeed.
                             _peerOnlineMap[normTarget] = entry.Online;
@@ -351,9 +351,9 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
                         // A cancel may match the incoming request, the pending host key, or both.
                         // The UI is refreshed only if something was actually removed.
                         var removed = _incoming.TryRemove(cancel.RequestId, out _);
-                        if (_hostPendingEcdh.TryRemove(cancel.RequestId, out var ecdh))
+                        if (_hostPendingEcdh.TryRemove(cancel.RequestId, out var pendingHost))
                         {
-                            ecdh.Item1.Dispose();
+                            pendingHost.Ecdh.Dispose();
                             removed = true;
                         }
                         if (removed)
@@ -452,7 +452,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
                         NotificationRaised?.Invoke(
                             "Invito Veltevio ricevuto",
-                            $"{invite.SenderDisplayName} ({Veltevio.Core.Security.DeviceIdentity.FormatId(invite.SenderId)}) ti invita a connetterti.");
+                            $"{invite.SenderDisplayName} ({DeviceIdentity.FormatId(invite.SenderId)}) ti invita a connetterti.");
 
                         NotifyStateChanged();
                     }

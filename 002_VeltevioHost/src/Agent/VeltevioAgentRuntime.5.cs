@@ -91,15 +91,12 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         session.PeerSupportsTdf2Binary = true;
 
         // 1. ACK (direct p2p, altrimenti relay)
-        long captureTimestampUtc = packet.Sequence;
-        long capturedAtMs = packet.CapturedAtUnixMs;
-        var nowUtcOffset = DateTimeOffset.UtcNow;
-        var ackBytes = TileDeltaFrameCodec.PackBinaryFrameAck(captureTimestampUtc, capturedAtMs, nowUtcOffset.ToUnixTimeMilliseconds());
+        var ackBytes = TileDeltaFrameCodec.PackBinaryFrameAck(packet.Sequence, packet.CapturedAtUnixMs, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         // The ACK goes over the direct datagram path only when the frame came direct and the send
         // succeeds; any other case falls back to the relay.
-        if (!(viaDirectP2p && session.P2pTransport?.IsDirectActive == true && session.P2pTransport.TrySendDatagram(3, ackBytes)))
-            await SendBinaryRelayChannelAsync(session, 2, ackBytes, CancellationToken.None);
+        if (!(viaDirectP2p && session.P2pTransport?.IsDirectActive == true && session.P2pTransport.TrySendDatagram(P2pDatagramChannels.FrameAck, ackBytes)))
+            await SendBinaryRelayChannelAsync(session, BinaryRelayChannels.FrameAck, ackBytes, CancellationToken.None);
 
         // 2. Gestione gap/skip
         if (!packet.IsKeyframe)
@@ -137,9 +134,9 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
 
         if (viaDirectP2p)
         {
-            var peer = session.P2pTransport;
-            if (peer?.SmoothedRttMs > 0)
-                session.View.LatencyMs = Math.Max(1, (int)Math.Round(peer.SmoothedRttMs));
+            var p2p = session.P2pTransport;
+            if (p2p?.SmoothedRttMs > 0)
+                session.View.LatencyMs = Math.Max(1, (int)Math.Round(p2p.SmoothedRttMs));
         }
         else if (packet.CapturedAtUnixMs > 0)
         {
@@ -179,9 +176,9 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
         if (session.Recorder is { } recorder)
         {
             var compositor = session.RecordingCompositor ??= new ViewerRecordingCompositor();
-            var nativeDataUri = compositor.ApplyAndEncodeBase64(packet);
-            if (!string.IsNullOrEmpty(nativeDataUri))
-                recorder.AppendFrame(packet.FullWidth, packet.FullHeight, nativeDataUri);
+            var jpegBase64 = compositor.ApplyAndEncodeBase64(packet);
+            if (!string.IsNullOrEmpty(jpegBase64))
+                recorder.AppendFrame(packet.FullWidth, packet.FullHeight, jpegBase64);
         }
 
         // 5. Trasmissione pacchetti binari alla WebView

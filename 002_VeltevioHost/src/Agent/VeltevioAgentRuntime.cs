@@ -384,15 +384,15 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
             transfers = FileTransfers.GetTransfers(),
             listeners = TcpTunnels.GetListeners(),
             invitations = activeInvitations,
-            recordings = Veltevio.Core.Storage.SessionRecorder.ListRecordings(Workspace.RecordingsDirectory),
+            recordings = SessionRecorder.ListRecordings(Workspace.RecordingsDirectory),
             monitors = ScreenCapture.GetMonitors()
         };
     }
 
     public async Task ReconnectRelayAsync(string newRelayUrl)
     {
-        var settings = Workspace.GetSnapshot();
-        var updated = settings.Settings with
+        var snapshot = Workspace.GetSnapshot();
+        var updated = snapshot.Settings with
         {
             RelayUrl = newRelayUrl.Trim(),
         };
@@ -507,7 +507,7 @@ public sealed partial class VeltevioAgentRuntime : IAsyncDisposable
             }
         }
 
-        // 4. Chiudi le sessioni attive che non siano sostenute da un trasporto P2P WebRTC diretto e attivo
+        // 4. Chiudi le sessioni attive che non siano sostenute da un trasporto P2P UDP diretto e attivo
         foreach (var kvp in _sessions.ToArray())
         {
             var session = kvp.Value;
