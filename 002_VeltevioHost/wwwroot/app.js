@@ -415,7 +415,7 @@ function setCursor(v, visible, x, y) {
 function sendInput(v, input) {
     wsSend({ type: "input", data: { sessionId: v.sid, input: Object.assign({ kind: "", normX: 0, normY: 0, monitorIndex: monOf(v), button: 0, wheelDelta: 0, virtualKey: 0, keyCode: null, unicodeText: null, scanCode: 0 }, input) } });
 }
-/** UIM binary mouse move (LocalUiServer.7.cs): "UIM", 1, L, monitor, x:u16 BE, y:u16 BE, session id. */
+/** UIM binary mouse move (LocalUiServer.ReceiveLoop.cs): "UIM", 1, L, monitor, x:u16 BE, y:u16 BE, session id. */
 function uim(sid, mon, x, y) {
     const s = new TextEncoder().encode(sid), b = new Uint8Array(10 + s.length), d = new DataView(b.buffer);
     b.set([0x55, 0x49, 0x4D, 1, s.length, mon & 255]);
