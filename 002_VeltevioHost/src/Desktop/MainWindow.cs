@@ -981,7 +981,7 @@ window.addEventListener('keydown', function (e) {
             ex is WebView2RuntimeNotFoundException
             or DllNotFoundException
             or BadImageFormatException
-            or System.Runtime.InteropServices.COMException)
+            or COMException)
         {
             // Service/admin sessions often miss the user's Edge runtime registry view.
             // Prefer a bundled fixed runtime first, then the one in the installation directory.
